@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+using System.Diagnostics.CodeAnalysis;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+using Microsoft.Win32;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+
+namespace DravoLor
+{
+    public partial class MainWindow
+    {
+
+        /// <summary>
+        /// Rebuilds the panel from the active tab. With no tab, the panel stays empty.
+        /// </summary>
+        private void LoadHistoryFromTabs()
+        {
+            MessagesPanel.Children.Clear();
+
+            var tab = GetActiveTab();
+            if (tab == null) return;
+
+            foreach (var msg in tab.Messages)
+            {
+                var uiEl = RenderMessageBubble(msg);
+                MessagesPanel.Children.Add(uiEl);
+            }
+
+            // The scroll waits 50 ms for the new bubbles to lay out. Dispatcher.Invoke brings it
+            // back to the UI thread.
+            _ = Task.Delay(50).ContinueWith(_ => Dispatcher.Invoke(() => MessagesScroll.ScrollToEnd()));
+        }
+
+        /// <summary>
+        /// Only messages on an active tab are stored and saved; without a tab, the bubble is only
+        /// shown.
+        /// </summary>
+        private void AddMessageToPanel(string sender, string text)
+        {
+            var tab = GetActiveTab();
+            var msg = new AiMessage { Sender = sender, Text = text };
+
+            if (tab != null)
+            {
+                // "File: a.cs\ncode" splits into FileName "a.cs" and Text "code". 6 is the length
+                // of "File: ".
+                if (text.StartsWith("File: ") && text.IndexOf('\n') > 0)
+                {
+                    int firstNewLine = text.IndexOf('\n');
+                    msg.FileName = text.Substring(6, firstNewLine - 6).Trim();
+                    msg.Text = text.Substring(firstNewLine + 1);
+                }
+
+                tab.Messages.Add(msg);
+                SaveHistory();
+
+                // Ensure thread safety even if summoned from background threads (like Groq/Gemini API responses)
+                Dispatcher.Invoke(() => MessagesPanel.Children.Add(RenderMessageBubble(msg)));
+            }
+            else
+            {
+                Dispatcher.Invoke(() => MessagesPanel.Children.Add(CreateMessageBubble(sender, text)));
+            }
+        }
+
+        /// <summary>
+        /// A string counts as a URL if it has a known scheme, or ends in a listed letters-only TLD.
+        /// "example.com" passes; "notes.txt" and "v1.2" do not.
+        /// </summary>
+        private static bool IsUrl(string s)
+        {
+            if (string.IsNullOrWhiteSpace(s)) return false;
+            s = s.Trim();
+            // Any space, tab or newline rules the text out.
+            if (s.Contains(' ') || s.Contains('\n') || s.Contains('\t')) return false;
+
+            bool hasScheme = s.StartsWith("http://",  StringComparison.OrdinalIgnoreCase) ||
+                             s.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+                             s.StartsWith("ftp://",   StringComparison.OrdinalIgnoreCase) ||
+                             s.StartsWith("file://",  StringComparison.OrdinalIgnoreCase);
+            if (hasScheme) return true;
+
+            var parts = s.Split('.');
+            if (parts.Length < 2) return false;
+
+            string tld = parts[parts.Length - 1].ToLowerInvariant();
+            // The last segment must be 2 to 10 lowercase letters after ToLowerInvariant.
+            if (tld.Length < 2 || tld.Length > 10) return false;
+            if (!System.Text.RegularExpressions.Regex.IsMatch(tld, @"^[a-z]+$")) return false;
+
+            string[] commonTlds = new[]
+            {
+                "com", "net", "org", "edu", "gov", "mil", "int",
+                "io", "ai", "co", "dev", "app", "me", "us", "uk",
+                "info", "biz", "xyz", "cloud", "tech", "design", "blog",
+                "se", "go", "no", "fi", "dk", "ru", "de", "fr", "es", "it", "jp", "cn", "in", "br", "ca"
+            };
+
+            return commonTlds.Contains(tld);
+        }
+    }
+}

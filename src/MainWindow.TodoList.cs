@@ -1,0 +1,23 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
+using UglyToad.PdfPig;
+
+
+namespace DravoLor
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// Returns from the to-do list through BackToMain.
+        /// </summary>
+        private void TodoBackButton_Click(object sender, RoutedEventArgs e) => BackToMain();
+    }
+}

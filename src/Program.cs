@@ -1,0 +1,29 @@
+using System;
+using System.Text;
+using Velopack;
+
+namespace DravoLor
+{
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            Console.OutputEncoding = Encoding.UTF8;
+            var exitCode = 0;
+
+            VelopackApp.Build().Run();
+
+            var updateManager = new UpdateManager(UpdateChannel.Stable.TrackPreviousReleases);
+            var app = new App
+            {
+                ExitCode = exitCode,
+                Updates = updateManager
+            };
+            app.InitializeComponent();
+            app.Run();
+
+            return app.ExitCode;
+        }
+    }
+}
