@@ -18,6 +18,16 @@ namespace DravoLor
         const string InternalNasUrl  = "http://100.127.30.34:8080/";
         private static Mutex? _singleInstanceMutex;
 
+        /// <summary>
+        /// Processens slutkod, som Program.Main returnerar när appen stängs.
+        /// </summary>
+        public int ExitCode { get; set; }
+
+        /// <summary>
+        /// Velopack-uppdateraren som Program skapar för den stabila kanalen.
+        /// </summary>
+        public UpdateManager? Updates { get; set; }
+
         static string InternalFlagPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "DravoLor", "internal-updates.flag");

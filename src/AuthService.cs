@@ -8,7 +8,7 @@ namespace DravoLor
 {
     public static class AuthService
     {
-        public const string BaseUrl = "http://203.0.113.10:8080";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("DRAVOLOR_API_URL") ?? "http://203.0.113.10:8080";
 
         private static readonly HttpClient _http = new HttpClient
         {

@@ -28,26 +28,6 @@ namespace DravoLor
         private readonly string? _previewTier;
 
         /// <summary>
-        /// Drag feedback goes to the globe only while the main page shows; on other pages the event
-        /// is left unhandled.
-        /// </summary>
-        private void MainWindow_DragOver(object sender, DragEventArgs e)
-        {
-            if (IsOnMainPage())
-                GlobeControl.Handle_Dragging(sender, e);
-        }
-
-        /// <summary>
-        /// Drops are forwarded to the globe under the same main-page condition as DragOver, so a
-        /// drop elsewhere does nothing here.
-        /// </summary>
-        private void MainWindow_Drop(object sender, DragEventArgs e)
-        {
-            if (IsOnMainPage())
-                GlobeControl.Handle_Drop(sender, e);
-        }
-
-        /// <summary>
         /// Builds the About dialog in code. It is owned by this window, so CenterOwner places it
         /// over the shell, and ShowDialog keeps it modal.
         /// </summary>
@@ -116,30 +96,6 @@ namespace DravoLor
             }
             dlg.Content = sp;
             dlg.ShowDialog();
-        }
-
-        /// <summary>
-        /// A null previewTier means no preview tier. InitializeComponent must run first because
-        /// every Initialize* call below touches named XAML elements.
-        /// </summary>
-        public MainWindow(string? previewTier = null)
-        {
-            _previewTier = previewTier;
-            InitializeComponent();
-            InitializeWebView();
-            #region snippet_MxLearning
-            // The game WebViews only queue their setup here, at Background priority, so the
-            // constructor returns before any WebView2 environment is created.
-            InitializeChessWebView();
-            InitializeMonopolWebView();
-            InitializeTerminalWebView();
-            #endregion
-            InitializeDocumentsWebView();
-            InitializeTranslatorWebView();
-            LoadSearchSuggestions();
-            UpdateIntroView();
-            // Globe rotation waits for Loaded so it runs against a laid-out window.
-            Loaded += (s, e) => ApplyGlobeRotation();
         }
 
         private bool NotesEditingMode = false; // false = Login, true = Chat

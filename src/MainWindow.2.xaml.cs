@@ -584,7 +584,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         if (!_isInOffice)
         {
             // First open the Apps category, then drill into the requested editor.
-            NavigateToFeature(FeatureCarouselControl.FeatureIndex.Apps);
+            NavigateToFeature(4);
             // Schedule the editor transition on a later dispatcher pass so the
             // category fade-in lands first.
             Dispatcher.BeginInvoke(new Action(() => TransitionToOfficeEditor(kind)), System.Windows.Threading.DispatcherPriority.Background);
@@ -607,8 +607,6 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         };
         view.BeginAnimation(OpacityProperty, fadeOut);
     }
-
-    private void DocsBackButton_Click(object sender, RoutedEventArgs e) => BackFromOfficeEditor(DocumentsView);
 
     // === Documents editor ===
 

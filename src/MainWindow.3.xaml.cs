@@ -382,8 +382,6 @@ public partial class MainWindow : Window
     private System.Data.DataTable _sheetsData => ActiveSheet.Data;
     private Dictionary<(int, int), string> _sheetsFormulas => ActiveSheet.Formulas;
 
-    void SheetsBackButton_Click(object sender, RoutedEventArgs e) => BackFromOfficeEditor(SpreadsheetsView);
-
     private void InitSheetsEditor()
     {
         // The default sheet is created only for an empty workbook, so reopening the view keeps the

@@ -497,18 +497,6 @@ namespace DravoLor
             }
         }
 
-        // Enter sends; Shift+Enter (when wired up) would insert a newline.
-        private void MessageInput_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-        {
-            if (e.Key == System.Windows.Input.Key.Enter && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) == 0)
-            {
-                // Marked handled so the TextBox doesn't process the Enter itself.
-                e.Handled = true;
-                // Not awaited; the send catches its own errors.
-                _ = SendCurrentMessageAsync();
-            }
-        }
-
         private async void MessageSendButton_Click(object sender, RoutedEventArgs e) =>
             await SendCurrentMessageAsync();
 
@@ -531,7 +519,7 @@ namespace DravoLor
             }
         }
 
-        private async void MsgAttachButton_Click(object sender, RoutedEventArgs e)
+        private async Task AttachMxFileAsync()
         {
             if (_mxClient == null || string.IsNullOrEmpty(_activeRoomId)) return;
             var dlg = new Microsoft.Win32.OpenFileDialog
@@ -691,8 +679,6 @@ namespace DravoLor
             };
             current.BeginAnimation(OpacityProperty, outFade);
         }
-
-        private void GamesBackButton_Click(object sender, RoutedEventArgs e) => CloseGamesMenu();
 
         private void CloseGamesMenu()
         {

@@ -49,7 +49,6 @@ public partial class MainWindow : Window
     private BitmapImage[]? _beaverFrames;
     private int _beaverFrameIndex;
     private int _beaverTickCount;
-    private GameProgress _bubbleProgress = null!;
 
     private const double TopOffset = 14.0;
     private const double PerspectiveTop = 0.62;
@@ -118,7 +117,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ChessBackButton_Click(object sender, RoutedEventArgs e)
+    private void CloseChess()
     {
         if (!_isInChess) return;
 
@@ -188,7 +187,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void MonopolBackButton_Click(object sender, RoutedEventArgs e)
+    private void CloseMonopol()
     {
         if (!_isInMonopol) return;
 
@@ -247,11 +246,6 @@ public partial class MainWindow : Window
         };
 
         current.BeginAnimation(OpacityProperty, fadeOut);
-    }
-
-    private void BubbleBackButton_Click(object sender, RoutedEventArgs e)
-    {
-        CloseBubbleShooter();
     }
 
     private void CloseBubbleShooter()

@@ -37,7 +37,7 @@ namespace DravoLor
                 }
 
             // Trajectory preview
-            if (_bubbleState.Status == GameStatus.Playing && _aimY < _bubbleState.ShootY - 10)
+            if (_bubbleState.Status == GameStatus.Aiming && _aimY < _bubbleState.ShootY - 10)
             {
                 var traj = _bubbleState.PredictTrajectory(_aimX, _aimY, 3);
                 // A polyline needs at least two points to show anything.
@@ -61,7 +61,7 @@ namespace DravoLor
                     var endPt = traj[^1];
                     // The ring marks where the shot ends and uses the same 36-unit diameter as a
                     // bubble.
-                    var (ex, ey, scale) = ToRender(endPt.X, endPt.Y);
+                    var (ex, ey, scale) = ToRender(endPt.x, endPt.y);
                     double ringDiameter = 36 * scale;
                     var ring = new System.Windows.Shapes.Ellipse
                     {

@@ -50,8 +50,6 @@ public partial class MainWindow
         currentView.BeginAnimation(OpacityProperty, fadeOutCurrent);
     }
 
-    private void AppsBackButton_Click(object sender, RoutedEventArgs e) => CloseApps();
-
     private void CloseApps()
     {
         if (!_isInApps) return;

@@ -14,7 +14,6 @@ using Microsoft.Win32;
 
 using UglyToad.PdfPig;
 
-using DravoLor.Clipboard;
 
 namespace DravoLor
 {

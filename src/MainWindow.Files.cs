@@ -23,7 +23,7 @@ namespace DravoLor
         /// </summary>
         private void ClipboardList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (ClipboardList.SelectedItem is DravoLor.Clipboard.ClipboardItem item)
+            if (ClipboardList.SelectedItem is ClipboardEntry item)
             {
                 ToggleClipboardPin(item);
             }

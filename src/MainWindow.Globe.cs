@@ -82,47 +82,5 @@ namespace DravoLor
                 }
             }
         }
-
-        private void GlobeAdjustColor_ColorChanged(object sender, RoutedPropertyChangedEventArgs<Color> e)
-        {
-            GlobeControl.EarthMapColor = GlobeAdjustColor.Color;
-        }
-
-        private void GlobeSimple_Click(object sender, RoutedEventArgs e)
-        {
-            GlobeControl.SimpleMode = !GlobeControl.SimpleMode;
-        }
-
-        private void GlobeSnow_Click(object sender, RoutedEventArgs e)
-        {
-            GlobeControl.Snow = !GlobeControl.Snow;
-        }
-
-        /// <summary>
-        /// Press toggles SimpleMode just like GlobeSimple_Click.
-        /// </summary>
-        private void GlobePress_Click(object sender, RoutedEventArgs e)
-        {
-            GlobeControl.SimpleMode = !GlobeControl.SimpleMode;
-        }
-
-        /// <summary>
-        /// Right stays true only while the button is held. Preview events set it before the click
-        /// is raised.
-        /// </summary>
-        private void GlobePress_PreviewMouseDown(object sender, MouseButtonEventArgs e)
-        {
-            GlobeControl.Right = true;
-        }
-
-        private void GlobePress_PreviewMouseUp(object sender, MouseButtonEventArgs e)
-        {
-            GlobeControl.Right = false;
-        }
-
-        private void GlobeEarthCulor(object sender, MouseButtonEventArgs e)
-        {
-            GlobeControl.ContextMenuOpening();
-        }
     }
 }

@@ -26,7 +26,7 @@ namespace DravoLor
         /// </summary>
         private void LoadHistoryFromTabs()
         {
-            MessagesPanel.Children.Clear();
+            ResponsePanel.Children.Clear();
 
             var tab = GetActiveTab();
             if (tab == null) return;
@@ -34,12 +34,12 @@ namespace DravoLor
             foreach (var msg in tab.Messages)
             {
                 var uiEl = RenderMessageBubble(msg);
-                MessagesPanel.Children.Add(uiEl);
+                ResponsePanel.Children.Add(uiEl);
             }
 
             // The scroll waits 50 ms for the new bubbles to lay out. Dispatcher.Invoke brings it
             // back to the UI thread.
-            _ = Task.Delay(50).ContinueWith(_ => Dispatcher.Invoke(() => MessagesScroll.ScrollToEnd()));
+            _ = Task.Delay(50).ContinueWith(_ => Dispatcher.Invoke(() => ResponseScroll.ScrollToEnd()));
         }
 
         /// <summary>
@@ -66,11 +66,11 @@ namespace DravoLor
                 SaveHistory();
 
                 // Ensure thread safety even if summoned from background threads (like Groq/Gemini API responses)
-                Dispatcher.Invoke(() => MessagesPanel.Children.Add(RenderMessageBubble(msg)));
+                Dispatcher.Invoke(() => ResponsePanel.Children.Add(RenderMessageBubble(msg)));
             }
             else
             {
-                Dispatcher.Invoke(() => MessagesPanel.Children.Add(CreateMessageBubble(sender, text)));
+                Dispatcher.Invoke(() => ResponsePanel.Children.Add(CreateMessageBubble(sender, text)));
             }
         }
 

@@ -40,8 +40,8 @@ namespace DravoLor
 
         private void EditKeysButton_Click(object sender, RoutedEventArgs e)
         {
-            var g = CredentialStore.GetPlainText("Groq");   // returns "" when none stored
-            var k = CredentialStore.GetPlainText("Gemini");
+            var g = ApiKeyStore.Get(ApiKeyStore.ProviderGroq) ?? "";   // "" when none stored
+            var k = ApiKeyStore.Get(ApiKeyStore.ProviderGemini) ?? "";
             // Only stored keys fill the boxes, so an empty store leaves typed text in place.
             if (g.Length > 0) GroqKeyInput.Password   = g;
             if (k.Length > 0) GeminiKeyInput.Password = k;
@@ -88,8 +88,8 @@ namespace DravoLor
                 return;
             }
 
-            if (groqKey.Length > 0)   CredentialStore.StorePlainText("Groq",   groqKey);
-            if (geminiKey.Length > 0) CredentialStore.StorePlainText("Gemini", geminiKey);
+            if (groqKey.Length > 0)   ApiKeyStore.Save(ApiKeyStore.ProviderGroq,   groqKey);
+            if (geminiKey.Length > 0) ApiKeyStore.Save(ApiKeyStore.ProviderGemini, geminiKey);
 
             SetClearKeysLinkVisibility(Visibility.Visible);
             SetupErrorText.Visibility = Visibility.Collapsed;
@@ -176,8 +176,8 @@ namespace DravoLor
         /// </summary>
         private void ClearKeysLink_Click(object sender, RoutedEventArgs e)
         {
-            CredentialStore.DeletePlainText("Groq");
-            CredentialStore.DeletePlainText("Gemini");
+            ApiKeyStore.Clear(ApiKeyStore.ProviderGroq);
+            ApiKeyStore.Clear(ApiKeyStore.ProviderGemini);
             GroqKeyInput.Clear();
             GeminiKeyInput.Clear();
             SetClearKeysLinkVisibility(Visibility.Collapsed);
@@ -221,7 +221,7 @@ namespace DravoLor
             public string       Name     { get; init; } = "";
             public TextBlock    Status   { get; init; } = null!;
             public PasswordBox  Input    { get; init; } = null!;
-            public LinkButton   Link     { get; init; } = null!;
+            public System.Windows.Documents.Hyperlink Link     { get; init; } = null!;
             public BorderBox    SaveBtn  { get; init; } = null!;
             public string?      Key      { get; set; }
             public Border? HoverBg { get; set; }

@@ -22,8 +22,6 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
-        private MessagingWindow? _messagingWin;
-
         /// <summary>
         /// True only in a 32-bit process, where a pointer is 4 bytes.
         /// </summary>
@@ -66,7 +64,7 @@ namespace DravoLor
                 // The intro app list is refreshed only on the main page, with no navigation stack
                 // and the view toggle visible.
                 if (_navStack.Count == 0 && ViewToggleButton.Visibility == Visibility.Visible)
-                    UpdateIntroLicensedApps();
+                    BuildPageFeatures();
             }
         }
 
@@ -485,6 +483,5 @@ namespace DravoLor
                 ForwardChars(typeText);
             }
         }
-
     }
 }

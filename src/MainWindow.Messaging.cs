@@ -18,9 +18,6 @@ namespace DravoLor
 
         private void BackFromMessagingButton_Click(object sender, RoutedEventArgs e)
         {
-            // The scan timer stops before leaving so it does not keep running behind the hidden
-            // view.
-            _mxScanTimer?.Stop();
             BackToMain();
         }
     }

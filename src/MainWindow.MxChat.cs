@@ -33,49 +33,5 @@ namespace DravoLor
                 MessageInput.CaretIndex = MessageInput.Text.Length;
             }
         }
-
-        private void MessageSendButton_Click(object sender, RoutedEventArgs e)
-        {
-            // Whitespace-only input is ignored.
-            var body = (MessageInput.Text ?? "").Trim();
-            if (string.IsNullOrEmpty(body)) return;
-
-            // Runs on the thread pool, so every UI change goes through Dispatcher.Invoke. If no
-            // room is found, nothing is sent and the input is kept.
-            _ = Task.Run(async () =>
-            {
-                var roomId = await EnsureMmDmRoomAsync();
-                if (roomId == null) return;
-
-                // The transaction id is "u_" plus 16 hex characters.
-                var txnId = "u_" + Guid.NewGuid().ToString("N")[..16];
-
-                // FIRST: optimistic UI — add to active memory tab immediately
-                Dispatcher.Invoke(() =>
-                {
-                    _suppressIncomingUntil = DateTime.UtcNow.AddSeconds(3); // block echo for 3s
-                    _activeMmTab = "direct";
-                    var tab = GetActiveMsgMemoryTab();
-                    if (tab != null)
-                    {
-                        tab.Messages.Add(new AiMessage { Sender = "Me", Text = body });
-                        tab.LastEventId = txnId;
-                        _lastSeenEventId = txnId;
-                    }
-                    ShowActiveMessages(msgs =>
-                    {
-                        // msgs[^1] is the last message, so the list must not be empty at this
-                        // point.
-                        MessagesPanel.Children.Add(RenderActiveMessageBubble(msgs[^1]));
-                        MessageInput.Clear();
-                        MessagesScroll.ScrollToEnd();
-                    });
-                });
-
-                // THEN fire to server in background
-                try { await SendMmMessageAsync(roomId, body, txnId); }
-                catch { }
-            });
-        }
     }
 }

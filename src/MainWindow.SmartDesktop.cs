@@ -9,10 +9,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using DravoLor.ClipboardHistory;
-using DravoLor.TerminalService;
-using DravoLor.TerminalUI;
-using DravoLor.Pdfium;
 
 namespace DravoLor
 {

@@ -289,8 +289,6 @@ public partial class MainWindow
         current.BeginAnimation(OpacityProperty, fadeOut);
     }
 
-    private void ToolsBackButton_Click(object sender, RoutedEventArgs e) => CloseTools();
-
     private void CloseTools()
     {
         if (!_isInTools) return;

@@ -77,8 +77,6 @@ namespace DravoLor
         }
 
         // ---- Presentations -----------------------------------------------
-        private void PresBackButton_Click(object sender, RoutedEventArgs e) => BackFromOfficeEditor(PresentationsView);
-
         private void InitPresEditor()
         {
             if (_slides.Count == 0)

@@ -95,8 +95,6 @@ namespace DravoLor
             current.BeginAnimation(OpacityProperty, fadeOut);
         }
 
-        private void FilesBackButton_Click(object sender, RoutedEventArgs e) => CloseFiles();
-
         private void CloseFiles()
         {
             if (!_isInFiles) return;
@@ -574,6 +572,5 @@ namespace DravoLor
             current.BeginAnimation(OpacityProperty, fadeOut);
         }
 
-        private void NotesBackButton_Click(object sender, RoutedEventArgs e) => CloseNotes();
     }
 }

@@ -19,7 +19,7 @@ namespace DravoLor
 {
     public partial class MainWindow : Window
     {
-        private void TerminalSettingsButton_Click(object sender, RoutedEventArgs e)
+        private void OpenDesktopTerminalShellSettings()
         {
             // A second click on the settings button closes an open popup instead of stacking
             // another one.
@@ -523,11 +523,6 @@ namespace DravoLor
                 TodoListView.BeginAnimation(OpacityProperty, fadeIn);
             };
             current.BeginAnimation(OpacityProperty, fadeOut);
-        }
-
-        private void TodoBackButton_Click(object sender, RoutedEventArgs e)
-        {
-            CloseTodo();
         }
 
         private void CloseTodo()
