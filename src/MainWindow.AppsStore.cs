@@ -20,4 +20,19 @@ namespace DravoLor
         /// </summary>
         private void AppsBackButton_Click(object sender, RoutedEventArgs e) => BackToMain();
     }
+
+    /// <summary>
+    /// Ett installerat program, läst från registrets avinstallationsnycklar.
+    /// </summary>
+    internal sealed class InstalledApp
+    {
+        public string Name { get; set; } = "";
+        public string Version { get; set; } = "";
+        public string Publisher { get; set; } = "";
+        public string InstallLocation { get; set; } = "";
+        public string UninstallString { get; set; } = "";
+        public string QuietUninstallString { get; set; } = "";
+        public string DisplayIcon { get; set; } = "";
+        public long Size { get; set; }
+    }
 }

@@ -34,4 +34,74 @@ namespace DravoLor
         /// </summary>
         private void FilesBackButton_Click(object sender, RoutedEventArgs e) => BackToMain();
     }
+
+    /// <summary>
+    /// En flik i filhanteraren; rubriken är mappens namn.
+    /// </summary>
+    internal sealed class FileTab
+    {
+        public string Path { get; set; } = "";
+        public string Title
+        {
+            get
+            {
+                var name = System.IO.Path.GetFileName(Path.TrimEnd('\\', '/'));
+                return string.IsNullOrEmpty(name) ? Path : name;
+            }
+        }
+    }
+
+    /// <summary>
+    /// En rad i fillistan. En tom FullPath betyder en informationsrad.
+    /// </summary>
+    internal sealed class FileEntry
+    {
+        public string Name { get; set; } = "";
+        public string FullPath { get; set; } = "";
+        public bool IsDirectory { get; set; }
+        public long Size { get; set; }
+        public DateTime Modified { get; set; }
+        public override string ToString() => (IsDirectory ? "📁 " : "📄 ") + Name;
+    }
+
+    /// <summary>
+    /// En post i klippbordshistoriken. Fästa poster ligger först.
+    /// </summary>
+    internal sealed class ClipboardEntry
+    {
+        public string Text { get; set; } = "";
+        public DateTime Time { get; set; } = DateTime.Now;
+        public bool Pinned { get; set; }
+        public override string ToString()
+        {
+            var line = Text.Replace("\r", " ").Replace("\n", " ");
+            if (line.Length > 120) line = line[..120] + "…";
+            return (Pinned ? "📌 " : "") + line;
+        }
+    }
+
+    /// <summary>
+    /// Frågar efter ett nytt namn; NewName är satt när användaren tryckt OK.
+    /// </summary>
+    internal sealed class RenameDialog : Window
+    {
+        public string NewName { get; private set; } = "";
+
+        public RenameDialog(string name)
+        {
+            Title = "Byt namn";
+            Width = 360;
+            SizeToContent = SizeToContent.Height;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            ResizeMode = ResizeMode.NoResize;
+            var box = new TextBox { Text = name, Margin = new Thickness(12) };
+            var ok = new Button { Content = "OK", IsDefault = true, Width = 80, Margin = new Thickness(12, 0, 12, 12), HorizontalAlignment = HorizontalAlignment.Right };
+            ok.Click += (_, _) => { NewName = box.Text.Trim(); DialogResult = NewName.Length > 0; };
+            var panel = new StackPanel();
+            panel.Children.Add(box);
+            panel.Children.Add(ok);
+            Content = panel;
+            Loaded += (_, _) => { box.Focus(); box.SelectAll(); };
+        }
+    }
 }

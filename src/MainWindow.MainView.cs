@@ -75,4 +75,9 @@ namespace DravoLor
         }
         #endregion
     }
+
+    /// <summary>
+    /// En träff i funktionssökningen: rubrik, undertext, sökord och vad som öppnas.
+    /// </summary>
+    internal sealed record SearchEntry(string Title, string Subtitle, string[] Keywords, Action Activate);
 }

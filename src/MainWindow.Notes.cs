@@ -21,4 +21,14 @@ namespace DravoLor
         /// </summary>
         private void NotesBackButton_Click(object sender, RoutedEventArgs e) => BackToMain();
     }
+
+    /// <summary>
+    /// En anteckning i listan; visas med filnamnet utan ändelse.
+    /// </summary>
+    internal sealed class NoteListItem
+    {
+        public string Path { get; }
+        public NoteListItem(string path) => Path = path;
+        public override string ToString() => System.IO.Path.GetFileNameWithoutExtension(Path);
+    }
 }

@@ -20,4 +20,16 @@ namespace DravoLor
         /// </summary>
         private void TodoBackButton_Click(object sender, RoutedEventArgs e) => BackToMain();
     }
+
+    /// <summary>
+    /// En uppgift. Prioritet 0 = låg, 1 = normal, 2 = hög; Deadline är text (yyyy-MM-dd).
+    /// </summary>
+    internal sealed class TodoItem
+    {
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+        public int Priority { get; set; } = 1;
+        public string? Deadline { get; set; }
+        public bool Done { get; set; }
+    }
 }
