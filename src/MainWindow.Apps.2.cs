@@ -23,6 +23,9 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        /// <summary>Skottbubblan som ritas på spelplanen.</summary>
+        private System.Windows.Shapes.Ellipse? _flyingBubble;
+
         private void TranslatorBackButton_Click(object sender, RoutedEventArgs e)
         {
             BackToMain();

@@ -16,6 +16,10 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private bool _isInTools;
+        private DispatcherTimer? _alarmFireTimer;
+        private DispatcherTimer? _alarmClockTimer;
+
         /// <summary>
         /// Tools exits via BackToMain.
         /// </summary>

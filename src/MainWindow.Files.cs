@@ -17,6 +17,8 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private bool _isInFiles;
+
         /// <summary>
         /// Double-click toggles the pin. With nothing selected, or a non-clipboard item, nothing
         /// happens.

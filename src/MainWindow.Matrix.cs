@@ -14,6 +14,15 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private MatrixClient? _mxClient;
+        private MatrixSession? _mxSession;
+        private CancellationTokenSource? _syncCts;
+        private Task? _syncTask;
+        private string? _activeRoomId;
+        private bool _isInMessaging;
+        /// <summary>Bevakar nya meddelanden i bakgrunden och visar dem som toasts.</summary>
+        private BackgroundNotifierService? _bgNotifier;
+
     }
 
     /// <summary>

@@ -16,6 +16,14 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private bool _isInNotes;
+        /// <summary>Sökvägen till den öppna anteckningen; null när ingen är öppen.</summary>
+        private string? _noteCurrentPath;
+        /// <summary>Sant medan koden själv fyller editorn, så att det inte räknas som en ändring.</summary>
+        private bool _suppressNoteEvents;
+        private DispatcherTimer? _noteAutoSaveTimer;
+        private SpeechDictationService? _dictation;
+
         /// <summary>
         /// Notes leaves through the shared BackToMain.
         /// </summary>

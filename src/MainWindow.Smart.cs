@@ -15,6 +15,11 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private Window? _themePopup;
+        private ConPtyHost? _conpty;
+        private bool _terminalHtmlLoaded;
+        private bool _terminalWvInitialized;
+
         /// <summary>
         /// Opens the desktop terminal's shell settings.
         /// </summary>

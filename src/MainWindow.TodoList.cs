@@ -15,6 +15,11 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private bool _isInTodo;
+        private bool _isInTodoEditor;
+        /// <summary>Uppgiften som redigeras; null för en ny.</summary>
+        private TodoItem? _editingTodo;
+
         /// <summary>
         /// Returns from the to-do list through BackToMain.
         /// </summary>

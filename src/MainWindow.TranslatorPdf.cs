@@ -22,6 +22,15 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        private CancellationTokenSource? _translatorCts;
+        /// <summary>Den öppna PDF-filen; null innan någon laddats.</summary>
+        private string? _pdfPath;
+        private int _pdfPageIndex;
+        /// <summary>Sidans höjd i PDF-punkter, för att räkna om bildkoordinater.</summary>
+        private double _pdfPageHeightPts;
+        private bool _pdfExtractMode;
+        private Point? _pdfExtractStart;
+
         /// <summary>
         /// The filter accepts only .pdf. Cancelling the dialog loads nothing.
         /// </summary>
