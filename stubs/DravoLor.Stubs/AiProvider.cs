@@ -1,0 +1,95 @@
+// Stands in for the AI providers used by src/Services/GroqClient.cs, GeminiClient.cs and
+// GeminiVisionClient.cs: Groq's OpenAI-style POST /openai/v1/chat/completions (stream:true, SSE
+// "data: {choices[0].delta.content}" lines ending in "data: [DONE]") and Gemini's
+// POST /v1beta/models/{model}:streamGenerateContent?alt=sse (key in ?key= or x-goog-api-key;
+// SSE candidates[0].content.parts[].text; inline_data images). The answer is computed from the
+// prompt (its size, its first and last words, an image's type and size) and streamed in several
+// chunks. Any key other than the configured one gets 401.
+using System.Text.Json.Nodes;
+using static DravoLor.Stubs.StubHost;
+
+namespace DravoLor.Stubs;
+
+public static class AiProvider
+{
+    public const string DefaultKey = "stub-key";
+
+    public static void Map(WebApplication app, string key)
+    {
+        app.MapPost("/openai/v1/chat/completions", async (HttpContext ctx) =>
+        {
+            if (ctx.Request.Headers.Authorization != "Bearer " + key)
+            {
+                await Error(ctx, 401, new JsonObject { ["message"] = "Invalid API Key", ["type"] = "invalid_request_error", ["code"] = "invalid_api_key" });
+                return;
+            }
+            var body = await ctx.Request.ReadFromJsonAsync<JsonObject>();
+            var model = body?["model"]?.GetValue<string>() ?? "";
+            var prompt = (body?["messages"] as JsonArray)?.LastOrDefault()?["content"]?.GetValue<string>() ?? "";
+            // The first chunk carries only the role, as the real stream does.
+            var chunks = new[] { "" }.Concat(Answer(model, prompt, null));
+            await Stream(ctx, chunks.Select(c => new JsonObject
+            {
+                ["object"] = "chat.completion.chunk", ["model"] = model,
+                ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = new JsonObject { ["role"] = "assistant", ["content"] = c } }),
+            }), "[DONE]");
+        });
+
+        app.MapPost("/v1beta/models/{call}", async (HttpContext ctx, string call) =>
+        {
+            var given = ctx.Request.Query["key"].FirstOrDefault() ?? ctx.Request.Headers["x-goog-api-key"].FirstOrDefault();
+            if (given != key)
+            {
+                await Error(ctx, 401, new JsonObject { ["code"] = 401, ["message"] = "API key not valid. Please pass a valid API key.", ["status"] = "UNAUTHENTICATED" });
+                return;
+            }
+            var model = call.Split(':')[0];
+            if (!call.EndsWith(":streamGenerateContent") || ctx.Request.Query["alt"] != "sse")
+            {
+                await Error(ctx, 400, new JsonObject { ["code"] = 400, ["message"] = "Only streamGenerateContent?alt=sse is served here.", ["status"] = "INVALID_ARGUMENT" });
+                return;
+            }
+            var body = await ctx.Request.ReadFromJsonAsync<JsonObject>();
+            var parts = (body?["contents"] as JsonArray)?.LastOrDefault()?["parts"] as JsonArray ?? [];
+            var prompt = string.Concat(parts.Select(p => p?["text"]?.GetValue<string>()));
+            var image = parts.Select(p => p?["inline_data"] ?? p?["inlineData"]).FirstOrDefault(d => d is not null);
+            var imageInfo = image is null ? null
+                : $"{image["mime_type"] ?? image["mimeType"]}, {Convert.FromBase64String(image["data"]!.GetValue<string>()).Length} byte";
+            await Stream(ctx, Answer(model, prompt, imageInfo).Select(c => new JsonObject
+            {
+                ["candidates"] = new JsonArray(new JsonObject
+                {
+                    ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["text"] = c }) },
+                }),
+            }), null);
+        });
+    }
+
+    /// <summary>The answer in chunks of three words, computed from the prompt (and image).</summary>
+    private static IEnumerable<string> Answer(string model, string prompt, string? imageInfo)
+    {
+        var words = prompt.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        var text = $"[{model}] {prompt.Length} tecken, {words.Length} ord. "
+            + (imageInfo is null ? "" : $"Bild: {imageInfo}. ")
+            + $"Början: {string.Join(' ', words.Take(6))} … Slut: {string.Join(' ', words.TakeLast(6))}";
+        return text.Split(' ').Chunk(3).Select(c => string.Join(' ', c) + " ");
+    }
+
+    private static async Task Stream(HttpContext ctx, IEnumerable<JsonObject> events, string? done)
+    {
+        ctx.Response.ContentType = "text/event-stream";
+        foreach (var ev in events)
+        {
+            await ctx.Response.WriteAsync($"data: {ev.ToJsonString()}\n\n");
+            await ctx.Response.Body.FlushAsync();
+        }
+        if (done is not null) await ctx.Response.WriteAsync($"data: {done}\n\n");
+    }
+
+    private static Task Error(HttpContext ctx, int status, JsonObject error)
+    {
+        ctx.Response.StatusCode = status;
+        ctx.Response.ContentType = "application/json";
+        return ctx.Response.WriteAsync(new JsonObject { ["error"] = error }.ToJsonString());
+    }
+}
