@@ -35,9 +35,9 @@ namespace DravoLor
         private static readonly TimeSpan FillDuration = TimeSpan.FromSeconds(1.6);
         private static readonly TimeSpan IntroFadeDuration = TimeSpan.FromMilliseconds(450);
         private static readonly TimeSpan FeatureFadeDuration = TimeSpan.FromMilliseconds(140);
-        /// <summary>Jordytan är två kartbredder breda; en halv bredd panorerad ser ut som starten.</summary>
+        /// <summary>Jordytan är ett upprepat mönster 440 brett, så panoreringen loopar utan skarv.</summary>
         private const double EarthPanStart = 0;
-        private const double EarthPanEnd = -1200;
+        private const double EarthPanEnd = -440;
         private static readonly TimeSpan EarthRotationPeriod = TimeSpan.FromSeconds(90);
         private readonly SolidColorBrush DotActiveBrush = new(Colors.White);
         private readonly SolidColorBrush DotInactiveBrush = new(Color.FromArgb(0x55, 0xFF, 0xFF, 0xFF));
