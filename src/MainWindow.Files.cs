@@ -18,6 +18,83 @@ namespace DravoLor
     public partial class MainWindow
     {
         private bool _isInFiles;
+        /// <summary>Så många poster behåller klippbordshistoriken; fästa poster tas aldrig bort.</summary>
+        private const int ClipboardHistoryMax = 200;
+
+        private static string ClipboardHistoryFile => System.IO.Path.Combine(DravoLorDataDir("Clipboard"), "history.json");
+
+        /// <summary>
+        /// Läser in den sparade historiken och läser sedan klippbordets text varje sekund. Ny text
+        /// läggs först; finns den redan flyttas den upp och behåller sin nål.
+        /// </summary>
+        private void StartClipboardWatcher()
+        {
+            try
+            {
+                if (System.IO.File.Exists(ClipboardHistoryFile))
+                    _clipboardHistory = JsonSerializer.Deserialize<List<ClipboardEntry>>(System.IO.File.ReadAllText(ClipboardHistoryFile)) ?? new();
+            }
+            catch { }
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            timer.Tick += (_, _) =>
+            {
+                string text;
+                // Another program may hold the clipboard open; the next tick tries again.
+                try { text = Clipboard.ContainsText() ? Clipboard.GetText() : ""; } catch { return; }
+                if (text.Length == 0 || text == _clipboardLastSeen) return;
+                _clipboardLastSeen = text;
+                var old = _clipboardHistory.Find(c => c.Text == text);
+                if (old != null) _clipboardHistory.Remove(old);
+                _clipboardHistory.Insert(0, new ClipboardEntry { Text = text, Pinned = old?.Pinned == true });
+                // The oldest unpinned entries go first when the list is full.
+                while (_clipboardHistory.Count > ClipboardHistoryMax)
+                {
+                    int last = _clipboardHistory.FindLastIndex(c => !c.Pinned);
+                    if (last < 0) break;
+                    _clipboardHistory.RemoveAt(last);
+                }
+                SaveClipboardHistory();
+                if (ClipboardView.IsVisible) RefreshClipboardList(ClipboardFilterInput.Text);
+            };
+            timer.Start();
+        }
+
+        private void SaveClipboardHistory()
+        {
+            // A failed write keeps the history in memory until the next save succeeds.
+            try { System.IO.File.WriteAllText(ClipboardHistoryFile, JsonSerializer.Serialize(_clipboardHistory)); } catch { }
+        }
+
+        /// <summary>
+        /// Listar posterna som innehåller filtret (skiftlägesokänsligt), fästa först och annars
+        /// nyast först.
+        /// </summary>
+        private void RefreshClipboardList(string filter)
+        {
+            ClipboardList.Items.Clear();
+            foreach (var entry in _clipboardHistory
+                         .Where(c => c.Text.Contains(filter, StringComparison.OrdinalIgnoreCase))
+                         .OrderByDescending(c => c.Pinned))
+                ClipboardList.Items.Add(entry);
+        }
+
+        private void ToggleClipboardPin(ClipboardEntry entry)
+        {
+            entry.Pinned = !entry.Pinned;
+            SaveClipboardHistory();
+            RefreshClipboardList(ClipboardFilterInput.Text);
+        }
+
+        private void OpenClipboard()
+        {
+            RefreshClipboardList(ClipboardFilterInput.Text);
+            ShowFeatureView(ClipboardView);
+        }
+
+        private void ClipboardFilterInput_TextChanged(object sender, TextChangedEventArgs e) =>
+            RefreshClipboardList(ClipboardFilterInput.Text);
+
+        private void ClipboardBackButton_Click(object sender, RoutedEventArgs e) => BackToMain();
 
         /// <summary>
         /// Double-click toggles the pin. With nothing selected, or a non-clipboard item, nothing
