@@ -12,7 +12,8 @@ internal static class TestEnvironment
     internal static void Init()
     {
         var root = Directory.CreateTempSubdirectory("dravolor-tests-").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        // GetFolderPath returns "" for a folder that does not exist, so both are created here.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
     }
 }
