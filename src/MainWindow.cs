@@ -409,6 +409,14 @@ namespace DravoLor
                     }
                 }
                 slides.Add(new SlideModel { Title = title, Body = body });
+                // The slide's picture, as SavePptx writes it, comes back as the slide's image.
+                if (slidePart.ImageParts.FirstOrDefault() is { } imagePart)
+                {
+                    using var imageStream = new MemoryStream();
+                    using (var partStream = imagePart.GetStream()) partStream.CopyTo(imageStream);
+                    slides[^1].ImageBytes = imageStream.ToArray();
+                    slides[^1].ImageMime = imagePart.ContentType;
+                }
             }
             return slides;
         }
