@@ -22,6 +22,31 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        /// <summary>Använda provkörningar per app, från licensservern.</summary>
+        private readonly Dictionary<string, int> _usedTrials = new();
+        // Förhandsnivån (silver/gold/business); samma fält som MainWindow.10.xaml.cs deklarerar,
+        // här tills den filen kommer med i bygget.
+        private readonly string? _previewTier;
+
+        /// <summary>
+        /// En knappmall utan hovring: bara en ram med knappens bakgrund, kant och utfyllnad runt innehållet.
+        /// </summary>
+        private static ControlTemplate NoHoverTemplate()
+        {
+            var template = new ControlTemplate(typeof(Button));
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            border.SetBinding(Border.BorderBrushProperty, new System.Windows.Data.Binding("BorderBrush") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            border.SetBinding(Border.BorderThicknessProperty, new System.Windows.Data.Binding("BorderThickness") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            border.SetBinding(Border.PaddingProperty, new System.Windows.Data.Binding("Padding") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            var content = new FrameworkElementFactory(typeof(ContentPresenter));
+            content.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            content.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+            border.AppendChild(content);
+            template.VisualTree = border;
+            return template;
+        }
+
         /// <summary>
         /// True only in a 32-bit process, where a pointer is 4 bytes.
         /// </summary>

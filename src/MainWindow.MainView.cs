@@ -86,6 +86,7 @@ namespace DravoLor
                 case 10: OpenDrawing(); break;
                 case 11: OpenTerminal(); break;
                 case 12: OpenTodo(); break;
+                case 13: OpenSmartTerminal(); break;
             }
         }
 
