@@ -20,6 +20,71 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        /// <summary>KodHjälps samtal; läses från AiHistoryFile första gången det behövs.</summary>
+        private AiConversation? _aiConversation;
+
+        private static string AiHistoryFile => Path.Combine(DravoLorDataDir("KodHjalp"), "history.json");
+
+        /// <summary>Ett meddelande i KodHjälp; FileName är satt när texten kom från en fil.</summary>
+        private sealed class AiMessage
+        {
+            public string Sender { get; set; } = "";
+            public string Text { get; set; } = "";
+            public string? FileName { get; set; }
+        }
+
+        private sealed class AiConversation
+        {
+            public List<AiMessage> Messages { get; set; } = new();
+        }
+
+        /// <summary>Det sparade samtalet; en saknad eller trasig fil ger ett tomt samtal.</summary>
+        private AiConversation GetActiveTab()
+        {
+            if (_aiConversation == null)
+            {
+                try { _aiConversation = JsonSerializer.Deserialize<AiConversation>(File.ReadAllText(AiHistoryFile)); } catch { }
+                _aiConversation ??= new AiConversation();
+            }
+            return _aiConversation;
+        }
+
+        private void SaveHistory()
+        {
+            // A failed write keeps the conversation in memory until the next save succeeds.
+            try { File.WriteAllText(AiHistoryFile, JsonSerializer.Serialize(GetActiveTab())); } catch { }
+        }
+
+        private UIElement RenderMessageBubble(AiMessage msg)
+            => CreateMessageBubble(msg.Sender, msg.FileName == null ? msg.Text : $"📄 {msg.FileName}\n{msg.Text}");
+
+        /// <summary>
+        /// En bubbla som i Matrix-chatten: egna meddelanden ("Du") till höger, svaren till vänster.
+        /// Texten går att markera och kopiera.
+        /// </summary>
+        private UIElement CreateMessageBubble(string sender, string text)
+        {
+            bool mine = sender == "Du";
+            var panel = new StackPanel();
+            panel.Children.Add(new TextBlock { Text = sender, FontSize = 11, Opacity = 0.7, Margin = new Thickness(0, 0, 0, 4) });
+            panel.Children.Add(new TextBox
+            {
+                Text = text, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0),
+                Background = System.Windows.Media.Brushes.Transparent, Foreground = System.Windows.Media.Brushes.White,
+            });
+            return new Border
+            {
+                Background = new System.Windows.Media.SolidColorBrush(
+                    mine ? System.Windows.Media.Color.FromArgb(0x33, 0x70, 0xa0, 0xff)
+                         : System.Windows.Media.Color.FromArgb(0x18, 0xff, 0xff, 0xff)),
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(12, 8, 12, 8),
+                MaxWidth = 720,
+                HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left,
+                Margin = new Thickness(0, 4, 0, 4),
+                Child = panel,
+            };
+        }
 
         /// <summary>
         /// Rebuilds the panel from the active tab. With no tab, the panel stays empty.

@@ -21,6 +21,9 @@ namespace DravoLor
 {
     public partial class MainWindow
     {
+        /// <summary>Sant medan nyckelformuläret visas fast en nyckel finns (se UpdateKodHjalpView).</summary>
+        private bool _kodHjalpEditMode;
+
         /// <summary>
         /// Edit mode and the response area are reset before leaving, so the next visit opens in the
         /// response view.
@@ -211,6 +214,102 @@ namespace DravoLor
         private void SendButton_Click(object sender, RoutedEventArgs e) => SendCodeForAnalysis();
 
         private void InitializeWebView() { }
+
+        /// <summary>Visar KodHjälp med nyckelformuläret eller samtalet och den sparade historiken.</summary>
+        private void OpenKodHjalp()
+        {
+            ShowFeatureView(KodHjalpView);
+            UpdateKodHjalpView();
+            LoadHistoryFromTabs();
+        }
+
+        /// <summary>
+        /// Nyckelformuläret visas så länge ingen nyckel är sparad eller i redigeringsläge, annars
+        /// fråge- och svarsytan.
+        /// </summary>
+        private void UpdateKodHjalpView()
+        {
+            bool form = _kodHjalpEditMode || !ApiKeyStore.HasAnyKey();
+            KodHjalpSetupPanel.Visibility = form ? Visibility.Visible : Visibility.Collapsed;
+            KodHjalpChatPanel.Visibility  = form ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        /// <summary>
+        /// "Ändra nycklar": formuläret visas i redigeringsläge, sedan fyller EditKeysButton_Click det.
+        /// Den nollställer läget igen, så att en godkänd sparning går tillbaka till samtalet.
+        /// </summary>
+        private void KodHjalpEditKeys_Click(object sender, RoutedEventArgs e)
+        {
+            _kodHjalpEditMode = true;
+            UpdateKodHjalpView();
+            EditKeysButton_Click(sender, e);
+        }
+
+        /// <summary>
+        /// Frågan i PromptBox och koden i CodeBox går som en prompt till leverantörskedjan. Svaret
+        /// strömmar in i en egen bubbla i samtalet och sparas när det är klart.
+        /// </summary>
+        private async void SendCodeForAnalysis()
+        {
+            var question = PromptBox.Text.Trim();
+            var code     = CodeBox.Text.Trim();
+            if (question.Length == 0 && code.Length == 0) return;
+            var providers = BuildProviderChain();
+            // Without a stored key the key form shows instead.
+            if (providers.Count == 0) { UpdateKodHjalpView(); return; }
+
+            PromptBox.Clear();
+            AddMessageToPanel("Du", $"{question}\n\n{code}".Trim());
+            var prompt = "Du är en kodassistent. Svara på svenska och visa kod i kodblock.\n\nFråga: "
+                + (question.Length > 0 ? question : "Förklara och granska koden.")
+                + (code.Length > 0 ? $"\n\nKod:\n```\n{code}\n```" : "");
+
+            AddMessageToPanel("KodHjälp", "…");
+            var answer = GetActiveTab().Messages[^1];
+            int slot   = ResponsePanel.Children.Count - 1;
+            var sb     = new StringBuilder();
+            try
+            {
+                using var client = new MultiProviderClient(providers);
+                // ConfigureAwait(true) keeps each chunk on the UI thread, which the bubble needs.
+                await foreach (var chunk in client.StreamAsync(prompt).ConfigureAwait(true))
+                {
+                    sb.Append(chunk);
+                    answer.Text = sb.ToString();
+                    ResponsePanel.Children[slot] = RenderMessageBubble(answer);
+                    ResponseScroll.ScrollToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+                answer.Text = sb + "\n\n[Fel] " + ex.Message;
+                ResponsePanel.Children[slot] = RenderMessageBubble(answer);
+            }
+            SaveHistory();
+        }
+
+        /// <summary>
+        /// Frågar modellistan vilken flash-modell nyckeln kan använda. gemini-2.5-flash när den finns
+        /// eller när listan inte går att läsa.
+        /// </summary>
+        private static async Task<string> ResolveGeminiModelAsync(string key)
+        {
+            const string fallback = "gemini-2.5-flash";
+            try
+            {
+                var baseUrl = (Environment.GetEnvironmentVariable("DRAVOLOR_GEMINI_URL") ?? "https://generativelanguage.googleapis.com").TrimEnd('/');
+                using var hc = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+                hc.DefaultRequestHeaders.Add("x-goog-api-key", key);
+                using var doc = JsonDocument.Parse(await hc.GetStringAsync($"{baseUrl}/v1/models"));
+                var names = doc.RootElement.GetProperty("models").EnumerateArray()
+                    .Where(m => m.TryGetProperty("supportedGenerationMethods", out var g)
+                                && g.EnumerateArray().Any(x => x.GetString() == "generateContent"))
+                    .Select(m => (m.GetProperty("name").GetString() ?? "").Replace("models/", ""))
+                    .Where(n => n.Contains("flash")).ToList();
+                return names.Count == 0 || names.Contains(fallback) ? fallback : names[0];
+            }
+            catch { return fallback; }
+        }
 
         /// <summary>
         /// Init-only references to the UI controls of one key row. The null! defaults must be

@@ -74,6 +74,7 @@ namespace DravoLor
         {
             switch (index)
             {
+                case 0: OpenKodHjalp(); break;
                 case 1: OpenMessaging(); break;
                 case 2: OpenGamesMenu(); break;
                 case 3: OpenTranslator(); break;
