@@ -98,6 +98,12 @@ namespace DravoLor
             dlg.ShowDialog();
         }
 
+        /// <summary>Opens the settings dialog over the shell.</summary>
+        private void SettingsButton_Click(object sender, RoutedEventArgs e) => new SettingsWindow { Owner = this }.ShowDialog();
+
+        /// <summary>Opens the contact form over the shell.</summary>
+        private void ContactButton_Click(object sender, RoutedEventArgs e) => new ContactFormWindow { Owner = this }.ShowDialog();
+
         private bool NotesEditingMode = false; // false = Login, true = Chat
         private bool NotesPickingReceiver = false;
         private bool NotesSelectText = false;

@@ -1,7 +1,8 @@
 // Stands in for the DravoLor backend server behind AuthService.BaseUrl (env DRAVOLOR_API_URL):
 // src/AuthService.cs (POST /api/auth/signup and /api/auth/login, GET /api/auth/verify with a
 // bearer token), src/ChatRoomStore.cs (/api/chatrooms: list, create, rename, delete, members,
-// history, transfer) and src/ContactFormWindow.xaml.cs (POST /api/contact). In memory.
+// history, transfer), src/ContactFormWindow.xaml.cs (POST /api/contact) and src/UserSettings.cs
+// (AdminStateClient: POST /api/admin/ack after the settings are saved). In memory.
 namespace DravoLor.Stubs;
 
 internal static class DravoLorBackend
@@ -19,6 +20,7 @@ internal static class DravoLorBackend
     private record SignupBody(string? Email, string? Name, string? Password, string? Invite);
     private record CreateBody(string? OwnerEmail, string? Name);
     private record CallerBody(string? CallerEmail, string? Name, string? NewOwnerEmail);
+    private record AckBody(string? Email);
     private record ContactBody(string? Email, string? Name, string? Subject, string? Body);
 
     public static void Map(WebApplication app)
@@ -28,6 +30,7 @@ internal static class DravoLorBackend
         var tokens = new Dictionary<string, User>();
         var rooms = new Dictionary<string, Room>();
         var contacts = new List<ContactBody>();
+        var acks = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);   // email → acknowledgements
 
         static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         static IResult Fail(int status, string error) => Results.Json(new { ok = false, error }, statusCode: status);
@@ -165,6 +168,16 @@ internal static class DravoLorBackend
             lock (gate) contacts.Add(b);
             Console.WriteLine($"Kontakt från {b.Email}: {b.Subject} ({b.Body.Length} tecken)");
             return Results.Json(new { ok = true, received = contacts.Count });
+        });
+
+        app.MapPost("/api/admin/ack", (AckBody b) =>
+        {
+            lock (gate)
+            {
+                var email = b.Email ?? "";
+                acks[email] = acks.GetValueOrDefault(email) + 1;
+                return Results.Json(new { ok = true, acks = acks[email] });
+            }
         });
     }
 }

@@ -2,7 +2,7 @@ using DravoLor.Games.BubbleShooter;
 
 namespace DravoLor.Tests;
 
-/// <summary>GameProgress and ChatHistoryStore on the temporary data folders of TestEnvironment.</summary>
+/// <summary>GameProgress, ChatHistoryStore, UserSettings and the saved sign-in on the temporary data folders of TestEnvironment.</summary>
 public class StoreTests
 {
     static string ProgressFile => Path.Combine(
@@ -57,5 +57,35 @@ public class StoreTests
         Assert.Equal(1, ChatHistoryStore.MigrateLegacy(legacy, user, s => s.Title == "Importerad"));
         Assert.Empty(ChatHistoryStore.LoadAll(legacy));
         Assert.Equal(new[] { "Ny", "Importerad" }.Order(), ChatHistoryStore.LoadAll(user).Select(s => s.Title).Order());
+    }
+
+    static string DataFile(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DravoLor")).FullName, name);
+
+    [Fact]
+    public async Task SettingsWriteReadBackAndReportAFailedWrite()
+    {
+        Assert.True(UserSettings.SoundEnabled);
+        UserSettings.SoundEnabled = false;
+        Assert.True(await UserSettings.SetProxyUrlVerifiedAsync("http://proxy.lan:3128"));
+        Assert.True(await UserSettings.SetSmtpAnomalyToVerifiedAsync("drift@example.se"));
+        Assert.Equal(("http://proxy.lan:3128", "drift@example.se", false),
+            (UserSettings.ProxyUrl, UserSettings.SmtpAnomalyTo, UserSettings.SoundEnabled));
+
+        // A file that cannot be written (a folder in its place) does not stick.
+        File.Delete(DataFile("settings.json"));
+        Directory.CreateDirectory(DataFile("settings.json"));
+        Assert.False(await UserSettings.SetProxyKeyVerifiedAsync("nyckel"));
+        Directory.Delete(DataFile("settings.json"));
+    }
+
+    [Fact]
+    public void SavedSignInGivesTheUserUntilCleared()
+    {
+        File.WriteAllText(DataFile("session.json"), """{ "email": "eva@example.se", "name": "Eva Lund", "isAdmin": false }""");
+        Assert.Equal(("eva@example.se", "Eva Lund", false), (UserSession.Email, UserSession.FullName, UserSession.IsAdmin));
+
+        SessionStore.Clear();
+        Assert.Null(UserSession.Email);
     }
 }
