@@ -24,9 +24,6 @@ namespace DravoLor
     {
         /// <summary>Använda provkörningar per app, från licensservern.</summary>
         private readonly Dictionary<string, int> _usedTrials = new();
-        // Förhandsnivån (silver/gold/business); samma fält som MainWindow.10.xaml.cs deklarerar,
-        // här tills den filen kommer med i bygget.
-        private readonly string? _previewTier;
 
         /// <summary>
         /// En knappmall utan hovring: bara en ram med knappens bakgrund, kant och utfyllnad runt innehållet.
