@@ -106,7 +106,8 @@ namespace DravoLor
                 {
                     using var hc = new HttpClient();
                     hc.DefaultRequestHeaders.Add("Authorization", $"Bearer {groqKey}");
-                    var resp = await hc.PostAsync("https://api.groq.com/openai/v1/chat/completions",
+                    var groqBase = (Environment.GetEnvironmentVariable("DRAVOLOR_GROQ_URL") ?? "https://api.groq.com").TrimEnd('/');
+                    var resp = await hc.PostAsync($"{groqBase}/openai/v1/chat/completions",
                         new StringContent("{\"model\":\"llama-3.1-8b-instant\",\"messages\":[{\"role\":\"user\",\"content\":\"Say exactly: OK\"}],\"max_tokens\":5}",
                         System.Text.Encoding.UTF8, "application/json"));
                     var text = await resp.Content.ReadAsStringAsync();
@@ -144,17 +145,18 @@ namespace DravoLor
                 // Each request has a 10 s timeout. A 429 reply is retried every 300 ms until 5 s
                 // have passed since the first reply.
                 string model = await ResolveGeminiModelAsync(geminiKey);
+                var geminiBase = (Environment.GetEnvironmentVariable("DRAVOLOR_GEMINI_URL") ?? "https://generativelanguage.googleapis.com").TrimEnd('/');
                 using var hc = new HttpClient();
                 hc.Timeout = TimeSpan.FromSeconds(10);
                 var body = new { contents = new[] { new { role = "user", parts = new[] { new { text = "Say exactly: OK" } } } }, generationConfig = new { maxOutputTokens = 5 } };
                 var resp = await hc.PostAsJsonAsync(
-                    $"https://generativelanguage.googleapis.com/v1/models/{model}:generateContent?key={geminiKey}", body);
+                    $"{geminiBase}/v1/models/{model}:generateContent?key={geminiKey}", body);
                 var end  = DateTime.UtcNow.AddSeconds(5);
                 while (resp.StatusCode == (System.Net.HttpStatusCode)429 && DateTime.UtcNow < end)
                 {
                     await Task.Delay(300);
                     resp = await hc.PostAsJsonAsync(
-                        $"https://generativelanguage.googleapis.com/v1/models/{model}:generateContent?key={geminiKey}", body);
+                        $"{geminiBase}/v1/models/{model}:generateContent?key={geminiKey}", body);
                 }
                 if (resp.IsSuccessStatusCode) UpdateKodHjalpView();   // verified → response
                 else

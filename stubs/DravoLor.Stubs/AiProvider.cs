@@ -1,8 +1,9 @@
-// Stands in for the AI providers used by src/Services/GroqClient.cs, GeminiClient.cs and
-// GeminiVisionClient.cs: Groq's OpenAI-style POST /openai/v1/chat/completions (stream:true, SSE
-// "data: {choices[0].delta.content}" lines ending in "data: [DONE]") and Gemini's
-// POST /v1beta/models/{model}:streamGenerateContent?alt=sse (key in ?key= or x-goog-api-key;
-// SSE candidates[0].content.parts[].text; inline_data images). The answer is computed from the
+// Stands in for the AI providers used by src/Services/GroqClient.cs, GeminiClient.cs,
+// GeminiVisionClient.cs and KodHjälp's key check: Groq's OpenAI-style POST
+// /openai/v1/chat/completions (stream:true: SSE "data: {choices[0].delta.content}" lines ending in
+// "data: [DONE]"; otherwise one JSON chat completion, choices[0].message.content) and Gemini's
+// POST /v1beta|v1/models/{model}:streamGenerateContent?alt=sse or :generateContent (key in ?key= or
+// x-goog-api-key; candidates[0].content.parts[].text; inline_data images). The answer is computed from the
 // prompt (its size, its first and last words, an image's type and size) and streamed in several
 // chunks. Any key other than the configured one gets 401.
 using System.Text.Json.Nodes;
@@ -26,6 +27,19 @@ public static class AiProvider
             var body = await ctx.Request.ReadFromJsonAsync<JsonObject>();
             var model = body?["model"]?.GetValue<string>() ?? "";
             var prompt = (body?["messages"] as JsonArray)?.LastOrDefault()?["content"]?.GetValue<string>() ?? "";
+            if (body?["stream"]?.GetValue<bool>() != true)
+            {
+                await Whole(ctx, new JsonObject
+                {
+                    ["object"] = "chat.completion", ["model"] = model,
+                    ["choices"] = new JsonArray(new JsonObject
+                    {
+                        ["index"] = 0, ["finish_reason"] = "stop",
+                        ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = string.Concat(Answer(model, prompt, null)).TrimEnd() },
+                    }),
+                });
+                return;
+            }
             // The first chunk carries only the role, as the real stream does.
             var chunks = new[] { "" }.Concat(Answer(model, prompt, null));
             await Stream(ctx, chunks.Select(c => new JsonObject
@@ -35,7 +49,7 @@ public static class AiProvider
             }), "[DONE]");
         });
 
-        app.MapPost("/v1beta/models/{call}", async (HttpContext ctx, string call) =>
+        foreach (var version in new[] { "v1beta", "v1" }) app.MapPost($"/{version}/models/{{call}}", async (HttpContext ctx, string call) =>
         {
             var given = ctx.Request.Query["key"].FirstOrDefault() ?? ctx.Request.Headers["x-goog-api-key"].FirstOrDefault();
             if (given != key)
@@ -44,9 +58,10 @@ public static class AiProvider
                 return;
             }
             var model = call.Split(':')[0];
-            if (!call.EndsWith(":streamGenerateContent") || ctx.Request.Query["alt"] != "sse")
+            bool whole = call.EndsWith(":generateContent");
+            if (!whole && (!call.EndsWith(":streamGenerateContent") || ctx.Request.Query["alt"] != "sse"))
             {
-                await Error(ctx, 400, new JsonObject { ["code"] = 400, ["message"] = "Only streamGenerateContent?alt=sse is served here.", ["status"] = "INVALID_ARGUMENT" });
+                await Error(ctx, 400, new JsonObject { ["code"] = 400, ["message"] = "Only generateContent and streamGenerateContent?alt=sse are served here.", ["status"] = "INVALID_ARGUMENT" });
                 return;
             }
             var body = await ctx.Request.ReadFromJsonAsync<JsonObject>();
@@ -55,13 +70,17 @@ public static class AiProvider
             var image = parts.Select(p => p?["inline_data"] ?? p?["inlineData"]).FirstOrDefault(d => d is not null);
             var imageInfo = image is null ? null
                 : $"{image["mime_type"] ?? image["mimeType"]}, {Convert.FromBase64String(image["data"]!.GetValue<string>()).Length} byte";
-            await Stream(ctx, Answer(model, prompt, imageInfo).Select(c => new JsonObject
+            var chunks = Answer(model, prompt, imageInfo);
+            if (whole) chunks = [string.Concat(chunks).TrimEnd()];
+            var events = chunks.Select(c => new JsonObject
             {
                 ["candidates"] = new JsonArray(new JsonObject
                 {
                     ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["text"] = c }) },
                 }),
-            }), null);
+            });
+            if (whole) await Whole(ctx, events.Single());
+            else await Stream(ctx, events, null);
         });
     }
 
@@ -84,6 +103,12 @@ public static class AiProvider
             await ctx.Response.Body.FlushAsync();
         }
         if (done is not null) await ctx.Response.WriteAsync($"data: {done}\n\n");
+    }
+
+    private static Task Whole(HttpContext ctx, JsonObject answer)
+    {
+        ctx.Response.ContentType = "application/json";
+        return ctx.Response.WriteAsync(answer.ToJsonString());
     }
 
     private static Task Error(HttpContext ctx, int status, JsonObject error)
