@@ -2,7 +2,8 @@
 // (MatrixClient) and BackgroundNotifierService: register (m.login.dummy, M_USER_IN_USE), login,
 // logout, sync with since/timeout (joined rooms with state + timeline, invited rooms), createRoom
 // with invite/is_direct, join, send, profile displayname and media upload/download (v3 and v1).
-// Everything lives in memory; the server name is "localhost".
+// Everything lives in memory. The server name is "127.0.0.1", the host it is served on, so the chat
+// completes a bare name in "+ Ny chatt" to a user of this server.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using static DravoLor.Stubs.StubHost;
@@ -11,7 +12,7 @@ namespace DravoLor.Stubs;
 
 internal static class MatrixHomeserver
 {
-    private const string Server = "localhost";
+    private const string Server = "127.0.0.1";
 
     private sealed class Room
     {
@@ -151,9 +152,10 @@ internal static class MatrixHomeserver
                     if (m == "invite")
                         invite[room.Id] = new JsonObject { ["invite_state"] = new JsonObject { ["events"] = Copy(room.State.Values) } };
                     if (m != "join") continue;
-                    // A room joined inside this window gets its full state; otherwise only new events.
+                    // A room joined inside this window gets its full state and its history from the
+                    // start; otherwise only new events.
                     bool fresh = room.JoinedAt[user] >= from;
-                    var timeline = events.Skip(from).Where(e => e.RoomId == room.Id).Select(e => e.Ev).ToList();
+                    var timeline = events.Skip(fresh ? 0 : from).Where(e => e.RoomId == room.Id).Select(e => e.Ev).ToList();
                     if (!fresh && timeline.Count == 0) continue;
                     join[room.Id] = new JsonObject
                     {

@@ -11,7 +11,7 @@ public sealed class MatrixTests(MatrixServer server) : IClassFixture<MatrixServe
     {
         using var mx = new MatrixClient(server.Url);
         var first = await mx.RegisterAsync("ada", "hemligt1");
-        Assert.Equal("@ada:localhost", first.UserId);
+        Assert.Equal("@ada:127.0.0.1", first.UserId);
 
         var taken = await Assert.ThrowsAsync<Exception>(() => mx.RegisterAsync("ada", "annat"));
         Assert.Contains("upptaget", taken.Message);
@@ -34,12 +34,15 @@ public sealed class MatrixTests(MatrixServer server) : IClassFixture<MatrixServe
         var boSession = await bo.RegisterAsync("bo", "pw");
         var ciaSession = await cia.RegisterAsync("cia", "pw");
         var roomId = await bo.CreateDirectMessageAsync(ciaSession.UserId);
+        await bo.SendMessageAsync(roomId, "Välkommen");
 
-        await cia.SyncAsync(null, 0);  // sees the invite and joins it
-        var initial = await cia.SyncAsync(null, 0);
+        var invited = await cia.SyncAsync(null, 0);  // sees the invite and joins it
+        // Incremental, as the chat loop's: the joined room comes with its history.
+        var initial = await cia.SyncAsync(invited.NextBatch, 0);
         var room = Assert.Single(initial.Rooms);
         Assert.Equal(roomId, room.RoomId);
         Assert.Equal("bo", room.MemberDisplayNames[boSession.UserId]);
+        Assert.Equal("Välkommen", Assert.Single(room.Messages).Body);
 
         var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
         var pdf = Encoding.UTF8.GetBytes("%PDF-1.4 avtal");

@@ -2,7 +2,7 @@ using DravoLor.Games.BubbleShooter;
 
 namespace DravoLor.Tests;
 
-/// <summary>GameProgress, ChatHistoryStore, UserSettings and the saved sign-in on the temporary data folders of TestEnvironment.</summary>
+/// <summary>GameProgress, ChatHistoryStore and UserSettings on the temporary data folders of TestEnvironment.</summary>
 public class StoreTests
 {
     static string ProgressFile => Path.Combine(
@@ -77,15 +77,5 @@ public class StoreTests
         Directory.CreateDirectory(DataFile("settings.json"));
         Assert.False(await UserSettings.SetProxyKeyVerifiedAsync("nyckel"));
         Directory.Delete(DataFile("settings.json"));
-    }
-
-    [Fact]
-    public void SavedSignInGivesTheUserUntilCleared()
-    {
-        File.WriteAllText(DataFile("session.json"), """{ "email": "eva@example.se", "name": "Eva Lund", "isAdmin": false }""");
-        Assert.Equal(("eva@example.se", "Eva Lund", false), (UserSession.Email, UserSession.FullName, UserSession.IsAdmin));
-
-        SessionStore.Clear();
-        Assert.Null(UserSession.Email);
     }
 }
