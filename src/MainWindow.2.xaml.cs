@@ -662,7 +662,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
     {
         // Invariant culture means "10.5" parses the same way in any locale. Sizes outside 4–200
         // are ignored.
-        if (double.TryParse(DocsFontSizeBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var size))
+        if (double.TryParse(DocsFontSizeBox.SelectedItem as string ?? DocsFontSizeBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var size))
         {
             if (size < 4 || size > 200) return;
             var sel = DocsEditor.Selection;

@@ -349,7 +349,7 @@ public partial class MainWindow : Window
                 // Spans. Only exact Bold counts, so SemiBold headings are written without bold.
                 bool bold = run.FontWeight == FontWeights.Bold;
                 bool italic = run.FontStyle == FontStyles.Italic;
-                bool underline = run.TextDecorations != null && run.TextDecorations.Count > 0;
+                bool underline = run.TextDecorations != null && System.Linq.Enumerable.Any(run.TextDecorations, d => d.Location == TextDecorationLocation.Underline);
                 yield return (run.Text, bold, italic, underline);
                 break;
             case System.Windows.Documents.Span span:

@@ -347,7 +347,7 @@ namespace DravoLor
                 // evaluates that arithmetic, and any parse or evaluation error lands in the catch
                 // as "#FEL!".
                 var dt = new DataTable();
-                return dt.Compute(expr, "")?.ToString() ?? "";
+                return Convert.ToString(dt.Compute(expr, ""), CultureInfo.InvariantCulture) ?? "";
             }
             catch { return "#FEL!"; }
         }
@@ -529,7 +529,7 @@ namespace DravoLor
                     var range = ws.RangeUsed();
                     // A worksheet with no used cells becomes a blank 8 × 20 sheet.
                     if (range == null) { sheet.Data = NewSheetsTable(8, 20); _sheetsWorkbook.Add(sheet); continue; }
-                    int rows = range.RowCount(), cols = range.ColumnCount();
+                    int rows = range.RangeAddress.LastAddress.RowNumber, cols = range.RangeAddress.LastAddress.ColumnNumber;
                     var dt = new DataTable();
                     // Imported sheets are at least 8 columns by 20 rows, the same as a new sheet.
                     // Cells beyond the read area stay empty.

@@ -397,7 +397,7 @@ namespace DravoLor
                     {
                         title = joined;
                     }
-                    else if (idx == 0 && string.IsNullOrEmpty(title))
+                    else if (idx == 0 && string.IsNullOrEmpty(title) && ph == null)
                     {
                         title = joined;
                         idx++;
