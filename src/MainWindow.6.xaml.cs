@@ -623,6 +623,7 @@ public partial class MainWindow : Window
 
         var text = ExtractTextFromRegion(left, top, right, bottom);
         PdfTranslationText.Text = string.IsNullOrWhiteSpace(text) ? "Ingen text hittades i markerat område." : text;
+        if (!string.IsNullOrWhiteSpace(text) && !text.StartsWith("Fel vid extrahering: ")) _ = TranslatePageAsync("", text, isPdf: true);
         SetPdfExtractMode(false);
         e.Handled = true;
     }

@@ -237,6 +237,7 @@ public partial class MainWindow : Window
         fadeOut.Completed += (_, _) =>
         {
             current.Visibility = Visibility.Collapsed;
+            GamesMenuView.Visibility = Visibility.Collapsed;
 
             BubbleShooterView.Visibility = Visibility.Visible;
             BubbleShooterView.Opacity = 0;

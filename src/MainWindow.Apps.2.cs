@@ -49,22 +49,7 @@ namespace DravoLor
         {
             var url = WebUrlInput?.Text?.Trim() ?? string.Empty;
             if (string.IsNullOrEmpty(url)) return;
-
-            if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
-                !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            {
-                url = "https://" + url;
-            }
-
-            try
-            {
-                TranslatorWebView.Source = new Uri(url);
-            }
-            catch
-            {
-                try { TranslatorWebView.Source = new Uri("https://www.google.com/search?q=" + Uri.EscapeDataString(url)); }
-                catch { }
-            }
+            NavigateBrowser(url);
         }
 
         /// <summary>

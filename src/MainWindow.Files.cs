@@ -140,7 +140,6 @@ namespace DravoLor
         public bool IsDirectory { get; set; }
         public long Size { get; set; }
         public DateTime Modified { get; set; }
-        public override string ToString() => (IsDirectory ? "📁 " : "📄 ") + Name;
     }
 
     /// <summary>
@@ -149,7 +148,6 @@ namespace DravoLor
     internal sealed class ClipboardEntry
     {
         public string Text { get; set; } = "";
-        public DateTime Time { get; set; } = DateTime.Now;
         public bool Pinned { get; set; }
         public override string ToString()
         {

@@ -172,7 +172,7 @@ namespace DravoLor
                 BorderThickness = new Thickness(1)
             };
             ToastPanel.Children.Add(toast);
-            if (playSound) System.Media.SystemSounds.Asterisk.Play();
+            if (playSound && UserSettings.SoundEnabled) System.Media.SystemSounds.Asterisk.Play();
             var fade = new DoubleAnimation { From = 1, To = 0, BeginTime = TimeSpan.FromSeconds(5), Duration = TimeSpan.FromMilliseconds(400) };
             fade.Completed += (_, _) => ToastPanel.Children.Remove(toast);
             toast.BeginAnimation(OpacityProperty, fade);

@@ -142,7 +142,7 @@ namespace DravoLor
         /// <summary>När vyn visas får den dolda fångstrutan fokus, så att tangenterna går till skalet.</summary>
         private void SmartTerminalView_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (SmartTerminalView.IsVisible) SmartTerminalKeyCapture.Focus();
+            if (SmartTerminalView.IsVisible) Dispatcher.BeginInvoke(new Action(() => SmartTerminalKeyCapture.Focus()), DispatcherPriority.Input);
         }
         /// <summary>
         /// The smart terminal leaves through the shared BackToMain.
