@@ -114,7 +114,6 @@ public static class AiProvider
     private static Task Error(HttpContext ctx, int status, JsonObject error)
     {
         ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json";
-        return ctx.Response.WriteAsync(new JsonObject { ["error"] = error }.ToJsonString());
+        return Whole(ctx, new JsonObject { ["error"] = error });
     }
 }
