@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -96,11 +97,12 @@ namespace DravoLor
             catch (Exception ex) { return new RoomResult { Ok = false, Error = ex.Message }; }
         }
 
-        public static async Task<RoomResult?> RenameAsync(string roomId, string callerEmail, string name)
+        public static async Task<RoomResult?> RenameAsync(string roomId, string callerEmail, string token, string name)
         {
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var res = await http.PostAsJsonAsync(AuthService.BaseUrl + "/api/chatrooms/" + roomId + "/rename",
                     new { callerEmail, name }).ConfigureAwait(false);
                 return await res.Content.ReadFromJsonAsync<RoomResult>().ConfigureAwait(false);
@@ -108,11 +110,12 @@ namespace DravoLor
             catch (Exception ex) { return new RoomResult { Ok = false, Error = ex.Message }; }
         }
 
-        public static async Task<RoomResult?> DeleteAsync(string roomId, string callerEmail)
+        public static async Task<RoomResult?> DeleteAsync(string roomId, string callerEmail, string token)
         {
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var req = new HttpRequestMessage(HttpMethod.Post,
                     AuthService.BaseUrl + "/api/chatrooms/" + roomId + "/delete")
                 { Content = JsonContent.Create(new { callerEmail }) };
@@ -144,11 +147,12 @@ namespace DravoLor
             catch { return new List<RoomHistoryMessage>(); }
         }
 
-        public static async Task<string?> TransferAsync(string roomId, string callerEmail, string newOwnerEmail)
+        public static async Task<string?> TransferAsync(string roomId, string callerEmail, string token, string newOwnerEmail)
         {
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 var res = await http.PostAsJsonAsync(AuthService.BaseUrl + "/api/chatrooms/" + roomId + "/transfer",
                     new { callerEmail, newOwnerEmail }).ConfigureAwait(false);
                 var body = await res.Content.ReadFromJsonAsync<JsonElement>().ConfigureAwait(false);

@@ -193,9 +193,11 @@ namespace DravoLor
                 // the same member.
                 foreach (var (k, v) in u.MemberDisplayNames) state.MemberDisplayNames[k] = v;
                 // An empty name in an update never clears a name set earlier.
-                if (!string.IsNullOrEmpty(u.Name)) state.DisplayName = u.Name;
+                if (!string.IsNullOrEmpty(u.Name)) state.RoomName = u.Name;
+                state.DisplayName = state.RoomName;
                 // For DMs without an explicit room name we fall back to the other side's
                 // display name, and ultimately the room ID if nothing else is known.
+                // It is worked out anew on each update, so a later member name replaces it.
                 if (string.IsNullOrEmpty(state.DisplayName))
                 {
                     string otherName = "";
@@ -271,9 +273,9 @@ namespace DravoLor
             border.SetBinding(System.Windows.Controls.Border.BackgroundProperty,
                 new System.Windows.Data.Binding("Background") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
             var presenter = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
-            // The template drops the button's Padding, so the row padding set above is not applied
-            // to the content.
-            presenter.SetValue(System.Windows.FrameworkElement.MarginProperty, new Thickness(0));
+            // The presenter's margin is the button's Padding, so the row padding set above applies.
+            presenter.SetBinding(System.Windows.FrameworkElement.MarginProperty,
+                new System.Windows.Data.Binding("Padding") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
             border.AppendChild(presenter);
             template.VisualTree = border;
             btn.Template = template;
@@ -472,7 +474,7 @@ namespace DravoLor
                     UseShellExecute = true,
                 });
             }
-            catch { }
+            catch (Exception ex) { ActiveRoomTitle.Text = "Bild-fel: " + ex.Message; }
         }
 
         private async void SaveFileFromMatrix(RoomMessage m)

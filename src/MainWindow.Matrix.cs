@@ -32,6 +32,8 @@ namespace DravoLor
     {
         public string RoomId { get; set; } = "";
         public string DisplayName { get; set; } = "";
+        /// <summary>The room's own name from the server; empty for a DM without one.</summary>
+        public string RoomName { get; set; } = "";
         public Dictionary<string, string> MemberDisplayNames { get; } = new();
         public List<RoomMessage> Messages { get; } = new();
         public Button? ListButton { get; set; }

@@ -20,6 +20,8 @@ internal sealed class MatrixClient : IDisposable
     private readonly HttpClient _http;
     private readonly string _baseUrl;
     private string? _accessToken;
+    /// <summary>Counts this process's sends, so two sends in the same millisecond get different transaction ids.</summary>
+    private static long _txnCounter;
 
     public MatrixClient(string serverUrl, string? accessToken = null)
     {
@@ -46,7 +48,7 @@ internal sealed class MatrixClient : IDisposable
 
         if (!resp.IsSuccessStatusCode)
         {
-            var err = JsonNode.Parse(json);
+            var err = ParseOrNull(json);
             var code = err?["errcode"]?.GetValue<string>();
             if (code == "M_USER_IN_USE") throw new Exception("Användarnamnet är upptaget — välj ett annat.");
             // A 401 that carries "flows" means the server wants more registration stages than the
@@ -210,8 +212,8 @@ internal sealed class MatrixClient : IDisposable
     public async Task SendMessageAsync(string roomId, string text, CancellationToken ct = default)
     {
         RequireAuth();
-        // The transaction id is the current Unix time in milliseconds, prefixed with "u".
-        var txnId = "u" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        // The transaction id is "u", the current Unix time in milliseconds, "." and the send counter.
+        var txnId = "u" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "." + Interlocked.Increment(ref _txnCounter);
         var url = $"{_baseUrl}/_matrix/client/v3/rooms/{Uri.EscapeDataString(roomId)}/send/m.room.message/{txnId}";
         var body = new { msgtype = "m.text", body = text };
 
@@ -293,7 +295,7 @@ internal sealed class MatrixClient : IDisposable
     public async Task SendImageAsync(string roomId, string mxcUrl, string filename, string mimeType, long size, int width, int height, CancellationToken ct = default)
     {
         RequireAuth();
-        var txnId = "u" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var txnId = "u" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "." + Interlocked.Increment(ref _txnCounter);
         var url = $"{_baseUrl}/_matrix/client/v3/rooms/{Uri.EscapeDataString(roomId)}/send/m.room.message/{txnId}";
         var body = new
         {
@@ -315,7 +317,7 @@ internal sealed class MatrixClient : IDisposable
     public async Task SendFileAsync(string roomId, string mxcUrl, string filename, string mimeType, long size, CancellationToken ct = default)
     {
         RequireAuth();
-        var txnId = "u" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var txnId = "u" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + "." + Interlocked.Increment(ref _txnCounter);
         var url = $"{_baseUrl}/_matrix/client/v3/rooms/{Uri.EscapeDataString(roomId)}/send/m.room.message/{txnId}";
         var body = new
         {
@@ -410,9 +412,15 @@ internal sealed class MatrixClient : IDisposable
             throw new InvalidOperationException("Inte inloggad");
     }
 
+    /// <summary>An error body as JSON, or null when it is empty or not JSON (a gateway's error page).</summary>
+    private static JsonNode? ParseOrNull(string body)
+    {
+        try { return JsonNode.Parse(body); } catch (JsonException) { return null; }
+    }
+
     private static Exception MatrixError(string op, HttpResponseMessage resp, string body)
     {
-        var node = JsonNode.Parse(body);
+        var node = ParseOrNull(body);
         var code = node?["errcode"]?.GetValue<string>();
         // When the body has no "error" field, the raw body itself becomes the message.
         var msg = node?["error"]?.GetValue<string>() ?? body;

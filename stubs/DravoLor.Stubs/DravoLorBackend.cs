@@ -1,8 +1,9 @@
 // Stands in for the DravoLor backend server behind AuthService.BaseUrl (env DRAVOLOR_API_URL):
 // src/AuthService.cs (POST /api/auth/signup and /api/auth/login, GET /api/auth/verify with a
 // bearer token), src/ChatRoomStore.cs (/api/chatrooms: list, create, rename, delete, members,
-// history, transfer), src/ContactFormWindow.xaml.cs (POST /api/contact) and src/UserSettings.cs
-// (AdminStateClient: POST /api/admin/ack after the settings are saved). In memory.
+// history, transfer; rename, delete and transfer need the caller's bearer token),
+// src/ContactFormWindow.xaml.cs (POST /api/contact) and src/UserSettings.cs (AdminStateClient:
+// POST /api/admin/ack after the settings are saved). In memory.
 namespace DravoLor.Stubs;
 
 internal static class DravoLorBackend
@@ -53,11 +54,20 @@ internal static class DravoLorBackend
             id = r.Log.Count + 1, authorId = author.Id, authorName = author.Name, visibility = "all",
             role = "system", content = text, att = Array.Empty<object>(), createdAt = Now(),
         });
-        // Runs an owner-only change on a room, answering 404/403 when it does not apply.
-        IResult AsOwner(string id, string? caller, Func<Room, User, IResult> change)
+        // The signed-in user behind the request's bearer token, or null (call under the gate).
+        User? Bearer(HttpContext ctx)
+        {
+            var h = ctx.Request.Headers.Authorization.ToString();
+            return h.StartsWith("Bearer ") && tokens.TryGetValue(h[7..], out var u) ? u : null;
+        }
+        // Runs an owner-only change on a room for the caller whose token it is, answering
+        // 401/404/403 when it does not apply.
+        IResult AsOwner(HttpContext ctx, string id, string? caller, Func<Room, User, IResult> change)
         {
             lock (gate)
             {
+                if (!string.Equals(Bearer(ctx)?.Email, caller, StringComparison.OrdinalIgnoreCase))
+                    return Fail(401, "Ogiltig eller utgången inloggning.");
                 if (!rooms.TryGetValue(id, out var r)) return Fail(404, "Rummet finns inte.");
                 if (!string.Equals(caller, r.Owner, StringComparison.OrdinalIgnoreCase))
                     return Fail(403, "Bara rummets ägare får göra det.");
@@ -88,9 +98,8 @@ internal static class DravoLorBackend
 
         app.MapGet("/api/auth/verify", (HttpContext ctx) =>
         {
-            var h = ctx.Request.Headers.Authorization.ToString();
             lock (gate)
-                return h.StartsWith("Bearer ") && tokens.TryGetValue(h[7..], out var u)
+                return Bearer(ctx) is { } u
                     ? Results.Json(new { ok = true, user = new { email = u.Email, name = u.Name } })
                     : Fail(401, "Ogiltig eller utgången inloggning.");
         });
@@ -115,7 +124,7 @@ internal static class DravoLorBackend
             }
         });
 
-        app.MapPost("/api/chatrooms/{id}/rename", (string id, CallerBody b) => AsOwner(id, b.CallerEmail, (r, owner) =>
+        app.MapPost("/api/chatrooms/{id}/rename", (HttpContext ctx, string id, CallerBody b) => AsOwner(ctx, id, b.CallerEmail, (r, owner) =>
         {
             if (string.IsNullOrWhiteSpace(b.Name)) return Fail(400, "Ange ett namn.");
             Log(r, owner, $"{owner.Name} bytte namn på rummet från \"{r.Name}\" till \"{b.Name.Trim()}\".");
@@ -123,13 +132,13 @@ internal static class DravoLorBackend
             return Results.Json(new { ok = true, room = Summary(r) });
         }));
 
-        app.MapPost("/api/chatrooms/{id}/delete", (string id, CallerBody b) => AsOwner(id, b.CallerEmail, (r, _) =>
+        app.MapPost("/api/chatrooms/{id}/delete", (HttpContext ctx, string id, CallerBody b) => AsOwner(ctx, id, b.CallerEmail, (r, _) =>
         {
             rooms.Remove(r.Id);
             return Results.Json(new { ok = true, room = Summary(r) });
         }));
 
-        app.MapPost("/api/chatrooms/{id}/transfer", (string id, CallerBody b) => AsOwner(id, b.CallerEmail, (r, owner) =>
+        app.MapPost("/api/chatrooms/{id}/transfer", (HttpContext ctx, string id, CallerBody b) => AsOwner(ctx, id, b.CallerEmail, (r, owner) =>
         {
             if (string.IsNullOrWhiteSpace(b.NewOwnerEmail)) return Fail(400, "Ange den nya ägarens e-post.");
             var next = Person(b.NewOwnerEmail.Trim());

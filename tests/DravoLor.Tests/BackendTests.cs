@@ -24,13 +24,17 @@ public sealed class BackendTests(BackendServer server) : IClassFixture<BackendSe
     [Fact]
     public async Task Chat_room_lifecycle()
     {
+        var olle = (await AuthService.SignupAsync("olle@example.se", "Olle", "lösenord1", "")).Token!;
+        var stina = (await AuthService.SignupAsync("stina@example.se", "Stina", "lösenord2", "")).Token!;
         var id = (await ChatRoomStore.CreateAsync("olle@example.se", "Planering"))!.Room!.Id;
         Assert.Contains((await ChatRoomStore.ListAsync())!.Rooms, r => r.Id == id && r.OwnerEmail == "olle@example.se");
 
-        Assert.Equal("Sprint", (await ChatRoomStore.RenameAsync(id, "olle@example.se", "Sprint"))!.Room!.Name);
-        Assert.False((await ChatRoomStore.RenameAsync(id, "stina@example.se", "Kapat"))!.Ok);
+        Assert.Equal("Sprint", (await ChatRoomStore.RenameAsync(id, "olle@example.se", olle, "Sprint"))!.Room!.Name);
+        Assert.False((await ChatRoomStore.RenameAsync(id, "stina@example.se", stina, "Kapat"))!.Ok);
+        // Naming the owner's e-mail is not enough: the token must be the owner's own.
+        Assert.False((await ChatRoomStore.RenameAsync(id, "olle@example.se", stina, "Kapat"))!.Ok);
 
-        Assert.Null(await ChatRoomStore.TransferAsync(id, "olle@example.se", "stina@example.se"));
+        Assert.Null(await ChatRoomStore.TransferAsync(id, "olle@example.se", olle, "stina@example.se"));
         var members = (await ChatRoomStore.MembersAsync(id))!;
         var owner = Assert.Single(members.Members, m => m.Role == "owner");
         Assert.Equal(("stina@example.se", members.OwnerId), (owner.Email, owner.Id));
@@ -40,11 +44,11 @@ public sealed class BackendTests(BackendServer server) : IClassFixture<BackendSe
         Assert.Equal(3, history.Count);
         Assert.Contains("\"Sprint\"", history[1].Content);
 
-        Assert.True((await ChatRoomStore.DeleteAsync(id, "stina@example.se"))!.Ok);
+        Assert.True((await ChatRoomStore.DeleteAsync(id, "stina@example.se", stina))!.Ok);
         Assert.DoesNotContain((await ChatRoomStore.ListAsync())!.Rooms, r => r.Id == id);
 
         // The room is gone now.
-        Assert.Equal("Rummet finns inte.", (await ChatRoomStore.RenameAsync(id, "stina@example.se", "Igen"))!.Error);
+        Assert.Equal("Rummet finns inte.", (await ChatRoomStore.RenameAsync(id, "stina@example.se", stina, "Igen"))!.Error);
         Assert.Null(await ChatRoomStore.MembersAsync(id));
         Assert.Empty(await ChatRoomStore.HistoryAsync(id, OfflineMarker.OwnerHash));
     }
