@@ -61,6 +61,9 @@ public partial class FileDropAiWindow : Window
             else
             {
                 text = File.ReadAllText(path);
+                // A NUL character marks a binary file (an image, archive or office document),
+                // which has no text to send.
+                if (text.Contains('\0')) return "";
             }
             // Example: 100,000 characters become the first 80,000 plus the marker, so the result
             // is slightly longer than the cap.
@@ -158,8 +161,9 @@ public partial class FileDropAiWindow : Window
         }
         finally
         {
-            // Runs after success, error and cancellation alike.
-            AskButton.IsEnabled = true;
+            // Runs after success, error and cancellation alike; a stream that a newer prompt
+            // cancelled leaves the button to the newer one.
+            if (ct == _cts.Token) AskButton.IsEnabled = true;
         }
     }
 

@@ -199,8 +199,13 @@ namespace DravoLor
                 Filter = "Source Files|*.c;*.cpp;*.cc;*.h;*.hpp;*.cs;*.py;*.js;*.ts;*.jsx;*.tsx;*.java;*.kt;*.rs;*.go;*.rb;*.php|All Files|*.*"
             };
             if (ofd.ShowDialog() != true) return;
-            // The whole file is read as text. Cancelling the dialog keeps the current code.
-            CodeBox.Text = File.ReadAllText(ofd.FileName);
+            // The whole file is read as text. Cancelling the dialog keeps the current code, and so
+            // does a file that is locked or not readable.
+            try { CodeBox.Text = File.ReadAllText(ofd.FileName); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                MessageBox.Show(this, "Kunde inte läsa filen: " + ex.Message, "Select Code File", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void PromptBox_KeyDown(object sender, KeyEventArgs e)

@@ -296,11 +296,8 @@ namespace DravoLor
                         _terminalHistoryIndex--;
                         if (_terminalHistoryIndex < 0) _terminalHistoryIndex = 0;
                         string getCmd = _terminalCommandHistory[_terminalHistoryIndex];
-                        string curText = _terminalCurrentInput.ToString();
-                        string lastWord = curText.Contains(" ") ? curText.Substring(curText.LastIndexOf(' ') + 1) : curText;
-                        int pos = curText.Length - lastWord.Length;
-                        string newText = (pos > 0 ? curText.Substring(0, pos) : "") + getCmd;
-                        ApplyTerminalInput(newText);
+                        // A recalled command replaces the whole line.
+                        ApplyTerminalInput(getCmd);
                     }
                     e.Handled = true;
                     return;
@@ -326,11 +323,8 @@ namespace DravoLor
                         if (_terminalHistoryIndex >= _terminalCommandHistory.Count)
                             _terminalHistoryIndex = _terminalCommandHistory.Count - 1;
                         string getCmd = _terminalCommandHistory[_terminalHistoryIndex];
-                        string curText = _terminalCurrentInput.ToString();
-                        string lastWord = curText.Contains(" ") ? curText.Substring(curText.LastIndexOf(' ') + 1) : curText;
-                        int pos = curText.Length - lastWord.Length;
-                        string newText = (pos > 0 ? curText.Substring(0, pos) : "") + getCmd;
-                        ApplyTerminalInput(newText);
+                        // A recalled command replaces the whole line.
+                        ApplyTerminalInput(getCmd);
                     }
                     e.Handled = true;
                     return;
@@ -428,11 +422,8 @@ namespace DravoLor
                         _terminalHistoryIndex--;
                         if (_terminalHistoryIndex < 0) _terminalHistoryIndex = 0;
                         string getCmd = _terminalCommandHistory[_terminalHistoryIndex];
-                        string curText = _terminalCurrentInput.ToString();
-                        string lastWord = curText.Contains(" ") ? curText.Substring(curText.LastIndexOf(' ') + 1) : curText;
-                        int pos = curText.Length - lastWord.Length;
-                        string newText = (pos > 0 ? curText.Substring(0, pos) : "") + getCmd;
-                        ApplyTerminalInput(newText);
+                        // A recalled command replaces the whole line.
+                        ApplyTerminalInput(getCmd);
                     }
                     e.Handled = true;
                     return;
@@ -457,11 +448,8 @@ namespace DravoLor
                         if (_terminalHistoryIndex >= _terminalCommandHistory.Count)
                             _terminalHistoryIndex = _terminalCommandHistory.Count - 1;
                         string getCmd = _terminalCommandHistory[_terminalHistoryIndex];
-                        string curText = _terminalCurrentInput.ToString();
-                        string lastWord = curText.Contains(" ") ? curText.Substring(curText.LastIndexOf(' ') + 1) : curText;
-                        int pos = curText.Length - lastWord.Length;
-                        string newText = (pos > 0 ? curText.Substring(0, pos) : "") + getCmd;
-                        ApplyTerminalInput(newText);
+                        // A recalled command replaces the whole line.
+                        ApplyTerminalInput(getCmd);
                     }
                     e.Handled = true;
                     return;
