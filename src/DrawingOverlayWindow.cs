@@ -22,6 +22,8 @@ namespace DravoLor
         private DrawingAttributes _penAttributes = null!;
         private DrawingToolbarWindow? _toolbar;
         private DispatcherTimer? _autoPassTimer;
+        /// <summary>Pennans tjocklek, sparad medan överstrykningspennan (18) används.</summary>
+        private double _penWidth = 6;
 
         #region GWL_EXSTYLE transparent-flagga
 
@@ -70,12 +72,14 @@ namespace DravoLor
                 _toolbar.PenSelected += () =>
                 {
                     Ink.EditingMode = InkCanvasEditingMode.Ink;
+                    if (_penAttributes.IsHighlighter) _penAttributes.Width = _penAttributes.Height = _penWidth;
                     _penAttributes.IsHighlighter = false;
                     Ink.DefaultDrawingAttributes = _penAttributes;
                 };
                 _toolbar.HighlighterSelected += () =>
                 {
                     Ink.EditingMode = InkCanvasEditingMode.Ink;
+                    if (!_penAttributes.IsHighlighter) _penWidth = _penAttributes.Width;
                     _penAttributes.IsHighlighter = true;
                     _penAttributes.Width = 18;
                     _penAttributes.Height = 18;

@@ -89,9 +89,9 @@ namespace DravoLor
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                     FontSize = 12,
                     Template = NoHoverTemplate() };
-                // The async lambda becomes an async void handler; the click returns before the PDF
-                // finishes loading.
-                b.Click += async (_, __) => await LoadPdfFromUrl($"{migBase}/{file}");
+                // The guide is a Markdown page, so it opens in the default browser as the
+                // Repository button does; the PDF loader cannot read it.
+                b.Click += (_, __) => Process.Start(new ProcessStartInfo($"{migBase}/{file}") { UseShellExecute = true });
                 return b;
             }
             dlg.Content = sp;

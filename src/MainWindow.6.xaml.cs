@@ -296,7 +296,7 @@ public partial class MainWindow : Window
         }
 
         var rect = window.SelectedRect.Value;
-        await Task.Delay(PdfRenderDpi); // vänta på att overlay-fadeouten ska försvinna
+        await Task.Delay(250); // vänta på att overlay-fadeouten ska försvinna
 
         byte[]? imageBytes = null;
         BitmapSource? captureImage = null;

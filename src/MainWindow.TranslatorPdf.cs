@@ -131,29 +131,6 @@ namespace DravoLor
         }
 
         /// <summary>
-        /// Laddar ner PDF-filen till en temporär fil och visar den i översättarens PDF-flik.
-        /// </summary>
-        private async Task LoadPdfFromUrl(string url)
-        {
-            OpenTranslator();
-            TranslatorTabs.SelectedItem = PdfTab;
-            PdfTranslationText.Text = "Laddar ner " + url + " ...";
-            try
-            {
-                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
-                var bytes = await http.GetByteArrayAsync(url);
-                var tmp = Path.Combine(Path.GetTempPath(), "DravoLor_" + Path.GetFileName(new Uri(url).LocalPath));
-                await File.WriteAllBytesAsync(tmp, bytes);
-                PdfTranslationText.Text = "";
-                await LoadPdfFromFileAsync(tmp);
-            }
-            catch (Exception ex)
-            {
-                PdfTranslationText.Text = "Kunde inte ladda ner PDF: " + ex.Message;
-            }
-        }
-
-        /// <summary>
         /// Som sidöversättningen, men ber AI:n sammanfatta sidans text på valt språk.
         /// </summary>
         private async Task SummarizeTranslatorWebPageAsync()

@@ -274,8 +274,10 @@ namespace DravoLor
                         // removed.
                         e.Handled = true;
                         _fileTabs.RemoveAt(idx);
+                        // A tab closed left of the active one moves the active index down with it.
+                        if (idx < _activeFileTabIndex) _activeFileTabIndex--;
                         // If the last tab was active and got removed, the active index moves to
-                        // the new last tab. Other indexes are left unchanged.
+                        // the new last tab.
                         if (_activeFileTabIndex >= _fileTabs.Count) _activeFileTabIndex = _fileTabs.Count - 1;
                         RefreshFileTabs();
                         ShowActiveFolder();

@@ -55,7 +55,7 @@ namespace DravoLor
             }
         }
 
-        private static string Item(string s) => "{ \"Type\": \"String\", \"Value\": \"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" }";
+        private static string Item(string s) => "{ \"Type\": \"String\", \"Value\": " + JsonSerializer.Serialize(s) + " }";
         private static string? ItemText(string? json)
         {
             if (string.IsNullOrWhiteSpace(json)) return "";
@@ -98,6 +98,7 @@ namespace DravoLor
                     return;
                 }
             }
+            UserSettings.AcceptTerms = TermsCheck.IsChecked == true;
             var proxyUrl = (ProxyUrlText.Text ?? "").Trim();
             if (proxyUrl != (UserSettings.ProxyUrl ?? ""))
             {

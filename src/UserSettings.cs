@@ -20,7 +20,7 @@ namespace DravoLor
 
         public static bool SoundEnabled { get => Flag("SoundEnabled", true); set => Write("SoundEnabled", value); }
         public static bool ExpandedMode { get => Flag("ExpandedMode", false); set => Write("ExpandedMode", value); }
-        public static bool AcceptTerms => Flag("AcceptTerms", false);
+        public static bool AcceptTerms { get => Flag("AcceptTerms", false); set => Write("AcceptTerms", value); }
         public static string? LegalText => Text("LegalText");
         public static string? TermsText => Text("TermsText");
         public static string? ProxyUrl => Text("ProxyUrl");
