@@ -107,6 +107,7 @@ public partial class MainWindow : Window
 
     private void NotesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        if (_suppressNoteEvents) return;
         FlushPendingSave();
         if (NotesList.SelectedItem is NoteListItem item)
         {
@@ -359,15 +360,19 @@ public partial class MainWindow : Window
                     while (File.Exists(Path.Combine(NotesDir, $"{safe} ({n}).md"))) n++;
                     newPath = Path.Combine(NotesDir, $"{safe} ({n}).md");
                 }
-                // The old file may already be gone, so it is deleted only if present. The new file
-                // is then written with the editor contents.
+                // The new file is written with the editor contents first, so a failed write
+                // keeps the old file. The old file may already be gone, so it is deleted only if present.
+                File.WriteAllText(newPath, GetEditorMarkdown());
                 if (File.Exists(_noteCurrentPath))
                 {
                     File.Delete(_noteCurrentPath);
                 }
-                File.WriteAllText(newPath, GetEditorMarkdown());
                 _noteCurrentPath = newPath;
+                // The list reselects the renamed note without reloading it, so the title and text
+                // being typed stay as they are.
+                _suppressNoteEvents = true;
                 ReloadNoteList();
+                _suppressNoteEvents = false;
                 // Re-select
                 for (int i = 0; i < NotesList.Items.Count; i++)
                 {
@@ -452,6 +457,8 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
             return;
         }
 
+        // A session that ended on its own is disposed before the new one replaces it.
+        _dictation?.Dispose();
         _dictation = new SpeechDictationService();
         _dictation.Recognized += OnDictationRecognized;
         // These events are marshalled with Dispatcher.Invoke because the handlers touch UI

@@ -250,9 +250,10 @@ public partial class MainWindow : Window
                     var rpr = run.RunProperties;
                     if (rpr != null)
                     {
-                        if (rpr.Bold != null) r.FontWeight = FontWeights.Bold;
-                        if (rpr.Italic != null) r.FontStyle = FontStyles.Italic;
-                        if (rpr.Underline != null) r.TextDecorations = TextDecorations.Underline;
+                        // An element with an explicit off value ("0", "false", underline "none") is off.
+                        if (rpr.Bold != null && (rpr.Bold.Val?.Value ?? true)) r.FontWeight = FontWeights.Bold;
+                        if (rpr.Italic != null && (rpr.Italic.Val?.Value ?? true)) r.FontStyle = FontStyles.Italic;
+                        if (rpr.Underline != null && rpr.Underline.Val?.Value != DocumentFormat.OpenXml.Wordprocessing.UnderlineValues.None) r.TextDecorations = TextDecorations.Underline;
                     }
                     p.Inlines.Add(r);
                 }
@@ -298,6 +299,8 @@ public partial class MainWindow : Window
                         // Empty runs are dropped; a paragraph with no text still becomes an empty
                         // paragraph.
                         if (string.IsNullOrEmpty(text)) continue;
+                        // A manual line break becomes a break element, which Word shows as a new line.
+                        if (text == "\n") { oxPara.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Break())); continue; }
 
                         var oxRun = new DocumentFormat.OpenXml.Wordprocessing.Run();
                         var props = new DocumentFormat.OpenXml.Wordprocessing.RunProperties();

@@ -46,7 +46,7 @@ namespace DravoLor.Services
 
                 // A language is used only if it is listed for topic (dictation) recognition.
                 // Otherwise the system default applies.
-                if (lang != null && SpeechRecognizer.SupportedTopicLanguages.Contains(lang))
+                if (lang != null && SpeechRecognizer.SupportedTopicLanguages.Any(l => string.Equals(l.LanguageTag, lang.LanguageTag, StringComparison.OrdinalIgnoreCase)))
                     _recognizer = new SpeechRecognizer(lang);
                 else
                     _recognizer = new SpeechRecognizer(); // systemets default
@@ -60,6 +60,7 @@ namespace DravoLor.Services
                 if (compilation.Status != SpeechRecognitionResultStatus.Success)
                 {
                     Error?.Invoke($"Kunde inte kompilera språkmodellen: {compilation.Status}");
+                    Cleanup();
                     return;
                 }
 
