@@ -53,13 +53,18 @@ namespace DravoLor
             if (System.Windows.MessageBox.Show(this, $"Ta bort ark '{_sheetsWorkbook[idx].Name}'?",
                     "Spreadsheets", System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.OK) return;
             _sheetsWorkbook.RemoveAt(idx);
+            // A sheet removed before the active one moves the active index down with it.
+            if (idx < _activeSheetIdx) _activeSheetIdx--;
             // If the last sheet was removed, the active index is clamped to the new last sheet.
             if (_activeSheetIdx >= _sheetsWorkbook.Count) _activeSheetIdx = _sheetsWorkbook.Count - 1;
             RebuildSheetTabs(); BindSheetsGrid();
         }
         private void SaveColWidths()
         {
-            var sheet = ActiveSheet;
+            // The grid's columns belong to the sheet it was last bound to, which is no longer the
+            // active one after a sheet switch, a deletion, a new workbook or an opened file.
+            var sheet = _sheetsGridSheet;
+            if (sheet == null) return;
             // Cleared first so widths of columns that no longer exist are not kept.
             sheet.ColWidths.Clear();
             for (int i = 0; i < SheetsGrid.Columns.Count; i++)
@@ -68,10 +73,11 @@ namespace DravoLor
 
         private void BindSheetsGrid()
         {
-            // Widths are read from the current grid into the active sheet before its columns are
+            // Widths are read from the current grid into the sheet it shows before its columns are
             // discarded. Columns without a saved width get 100.
             SaveColWidths();
             var sheet = ActiveSheet;
+            _sheetsGridSheet = sheet;
             SheetsGrid.Columns.Clear();
             SheetsGrid.ItemsSource = null;
             for (int i = 0; i < sheet.Data.Columns.Count; i++)
@@ -143,6 +149,7 @@ namespace DravoLor
             int idx = GetSelectedRowIdx();
             if (idx < 0) return;
             _sheetsData.Rows.InsertAt(_sheetsData.NewRow(), idx);
+            ShiftSheetsFormulas(true, idx, 1);
             SheetsGrid_RefreshRowHeaders();
         }
 
@@ -152,6 +159,7 @@ namespace DravoLor
             // With no selection, the new row is added at the end.
             if (idx < 0) { _sheetsData.Rows.Add(_sheetsData.NewRow()); return; }
             _sheetsData.Rows.InsertAt(_sheetsData.NewRow(), idx + 1);
+            ShiftSheetsFormulas(true, idx + 1, 1);
             SheetsGrid_RefreshRowHeaders();
         }
 
@@ -161,6 +169,7 @@ namespace DravoLor
             // At least one row is always kept.
             if (idx < 0 || _sheetsData.Rows.Count <= 1) return;
             _sheetsData.Rows.RemoveAt(idx);
+            ShiftSheetsFormulas(true, idx, -1);
             SheetsGrid_RefreshRowHeaders();
         }
 
@@ -180,6 +189,7 @@ namespace DravoLor
                 for (int i = lastIdx; i > idx; i--) row[i] = row[i - 1];
                 row[idx] = "";
             }
+            ShiftSheetsFormulas(false, idx, 1);
             RebuildColumnHeaders();
             BindSheetsGrid();
         }
@@ -199,6 +209,7 @@ namespace DravoLor
                     for (int i = lastIdx; i > idx + 1; i--) row[i] = row[i - 1];
                     row[idx + 1] = "";
                 }
+                ShiftSheetsFormulas(false, idx + 1, 1);
             }
             RebuildColumnHeaders();
             BindSheetsGrid();
@@ -211,8 +222,27 @@ namespace DravoLor
             if (idx < 0 || _sheetsData.Columns.Count <= 1) return;
             SaveColWidths();
             _sheetsData.Columns.RemoveAt(idx);
+            ShiftSheetsFormulas(false, idx, -1);
             RebuildColumnHeaders();
             BindSheetsGrid();
+        }
+
+        /// <summary>
+        /// Moves the formulas with their cells when a row or column is inserted or deleted at
+        /// index at: those at or past it move by by (1 or -1), and those in a deleted row or
+        /// column go with it.
+        /// </summary>
+        private void ShiftSheetsFormulas(bool rows, int at, int by)
+        {
+            var formulas = _sheetsFormulas.ToList();
+            _sheetsFormulas.Clear();
+            foreach (var ((r, c), f) in formulas)
+            {
+                int i = rows ? r : c;
+                if (by < 0 && i == at) continue;
+                if (i >= at) i += by;
+                _sheetsFormulas[rows ? (i, c) : (r, i)] = f;
+            }
         }
 
         private void SheetsCtx_AutoFitCol(object s, RoutedEventArgs e)
@@ -319,11 +349,12 @@ namespace DravoLor
 
         private void RecalculateSheets()
         {
+            _sheetsEvaluated.Clear();
             foreach (var kv in _sheetsFormulas.ToList())
             {
                 var (row, col) = kv.Key;
-                // Formula positions are not moved when rows or columns change, so a position can
-                // lie past the table. Such entries are skipped.
+                // Formula positions move with inserted and deleted rows and columns; a position
+                // past the table is skipped.
                 if (row >= _sheetsData.Rows.Count || col >= _sheetsData.Columns.Count) continue;
                 _sheetsData.Rows[row][col] = EvaluateSheetsFormula(kv.Value);
             }
@@ -331,9 +362,9 @@ namespace DravoLor
 
         private string EvaluateSheetsFormula(string formula, int depth = 0)
         {
-            // Each step into a referenced formula cell raises depth by one. A cycle, such as A1
-            // referring to B1 and B1 referring to A1, stops here instead of recursing without end.
-            if (depth > 32) return "#CYKEL!";
+            // Each step into a referenced formula cell not yet worked out raises depth by one. A
+            // cycle is caught in TryGetSheetsCellValue; this stops a chain deep enough to overflow the stack.
+            if (depth > 500) return "#CYKEL!";
             if (string.IsNullOrEmpty(formula) || !formula.StartsWith("=")) return formula;
             string expr = formula.Substring(1).Trim();
             try
@@ -428,9 +459,19 @@ namespace DravoLor
             // Formula cells are evaluated again from their formula rather than read from the
             // displayed result, one depth level deeper.
             if (_sheetsFormulas.TryGetValue((row, col), out string? f))
-                return double.TryParse(EvaluateSheetsFormula(f, depth + 1), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
-            // Parsed with the invariant culture, so a decimal point is expected.
-            return double.TryParse(_sheetsData.Rows[row][col]?.ToString() ?? "", NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+            {
+                // Each formula cell is worked out once per recalculation. One met again while it is
+                // still being worked out refers back to itself, a cycle such as A1 referring to B1
+                // and B1 to A1, and gives no number.
+                if (!_sheetsEvaluated.TryGetValue((row, col), out string? result))
+                {
+                    _sheetsEvaluated[(row, col)] = "#CYKEL!";
+                    _sheetsEvaluated[(row, col)] = result = EvaluateSheetsFormula(f, depth + 1);
+                }
+                return double.TryParse(result, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+            }
+            // Parsed with the invariant culture, so a decimal comma is read as a point.
+            return double.TryParse((_sheetsData.Rows[row][col]?.ToString() ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>

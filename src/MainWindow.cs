@@ -49,7 +49,7 @@ namespace DravoLor
                                 var v = sheet.Data.Rows[r][c]?.ToString() ?? "";
                                 if (!string.IsNullOrEmpty(v))
                                 {
-                                    if (double.TryParse(v, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d))
+                                    if (double.TryParse(v.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d))
                                         ws.Cell(r + 1, c + 1).Value = d;
                                     else ws.Cell(r + 1, c + 1).Value = v;
                                 }
@@ -395,6 +395,9 @@ namespace DravoLor
                         .GetFirstChild<DocumentFormat.OpenXml.Presentation.PlaceholderShape>();
                     if (ph?.Type != null && ph.Type == DocumentFormat.OpenXml.Presentation.PlaceholderValues.Title)
                     {
+                        // A text shape taken as the title before the real title goes back to the
+                        // front of the body.
+                        if (title.Length > 0) body = title + (body.Length > 0 ? "\n" + body : "");
                         title = joined;
                     }
                     else if (idx == 0 && string.IsNullOrEmpty(title) && ph == null)
