@@ -14,7 +14,7 @@ namespace DravoLor
 {
     public partial class App : Application
     {
-        const string PublicTunnelUrl = "https://updates.example/";
+        internal const string PublicTunnelUrl = "https://updates.example/";
         const string InternalNasUrl  = "http://100.127.30.34:8080/";
         private static Mutex? _singleInstanceMutex;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Velopack;
+using Velopack.Sources;
 
 namespace DravoLor
 {
@@ -14,7 +15,7 @@ namespace DravoLor
 
             VelopackApp.Build().Run();
 
-            var updateManager = new UpdateManager(UpdateChannel.Stable.TrackPreviousReleases);
+            var updateManager = new UpdateManager(new SimpleWebSource(App.PublicTunnelUrl));
             var app = new App
             {
                 ExitCode = exitCode,
