@@ -11,14 +11,13 @@ namespace DravoLor
         public static int Main(string[] args)
         {
             Console.OutputEncoding = Encoding.UTF8;
-            var exitCode = 0;
 
             VelopackApp.Build().Run();
 
             var updateManager = new UpdateManager(new SimpleWebSource(App.PublicTunnelUrl));
             var app = new App
             {
-                ExitCode = exitCode,
+                ExitCode = 0,
                 Updates = updateManager
             };
             app.InitializeComponent();
