@@ -57,7 +57,7 @@ namespace DravoLor
             _singleInstanceMutex = new Mutex(true, mutexName, out firstInstance);
             if (!firstInstance) { Shutdown(); return; }
 
-            StartedInBackground = e.Args?.Contains("--background", StringComparer.OrdinalIgnoreCase) == true;
+            StartedInBackground = e.Args?.Contains(BackgroundNotifierService.BackgroundArg, StringComparer.OrdinalIgnoreCase) == true;
             base.OnStartup(e);
             _ = Task.Run(CheckForUpdatesAsync);
         }
