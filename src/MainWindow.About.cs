@@ -42,7 +42,6 @@ namespace DravoLor
             sp.Children.Add(new System.Windows.Controls.TextBlock { Text = "DravoLor OS\n", FontSize = 18, FontWeight = System.Windows.FontWeights.Bold, Foreground = new SolidColorBrush(Colors.White) });
             sp.Children.Add(new System.Windows.Controls.TextBlock { Text = "A clean, professional desktop environment\nbuilt with WPF and .NET.\n", Foreground = new SolidColorBrush(Color.FromRgb(0xAA, 0xAA, 0xB4)), TextWrapping = System.Windows.TextWrapping.Wrap, FontSize = 13 });
 
-            #region snippet_MxLearning
             const string migBase = "https://marketplace.example/migration";
             var migRepoBtn = new System.Windows.Controls.Button {
                 Content = "Repository", Width = 100, Height = 28, Margin = new Thickness(0,4,4,0),
@@ -74,7 +73,6 @@ namespace DravoLor
                     MigLink("Computer Algebra Systems", "cas.md"),
                 }, Orientation=System.Windows.Controls.Orientation.Vertical }
             });
-            #endregion
 
             // A local function may be called above its declaration, so the links above can use it.
             // Each link loads migBase + "/" + file, e.g. "maple.md" gives

@@ -201,7 +201,6 @@ namespace DravoLor
             return dir;
         }
 
-        #region snippet_MxLearning
         /// <summary>
         /// Background priority lets pending render and input work run before WebView2 starts.
         /// InitChessAsync is not awaited.
@@ -257,7 +256,6 @@ namespace DravoLor
                     System.Windows.MessageBoxImage.Error);
             }
         }
-        #endregion
     }
 
     /// <summary>
