@@ -98,7 +98,7 @@ namespace DravoLor
         private void ShowFeatureView(FrameworkElement view)
         {
             if (_navStack.Contains(view)) return;
-            var current = _navStack.Count > 0 ? _navStack.Peek() : _isPageView ? PageView : (FrameworkElement)GlobeView;
+            var current = _navStack.Count > 0 ? _navStack.Peek() : _isPageView ? PageView : GlobeView;
             _navStack.Push(view);
             ViewToggleButton.Visibility = Visibility.Hidden;
             var fadeOut = new DoubleAnimation { From = 1, To = 0, Duration = ViewSwitchFade };
@@ -122,7 +122,7 @@ namespace DravoLor
             {
                 var view = _navStack.Pop();
                 if (view == MessagingView) _isInMessaging = false;
-                var target = _navStack.Count > 0 ? _navStack.Peek() : _isPageView ? PageView : (FrameworkElement)GlobeView;
+                var target = _navStack.Count > 0 ? _navStack.Peek() : _isPageView ? PageView : GlobeView;
                 var fadeOut = new DoubleAnimation { From = 1, To = 0, Duration = ViewSwitchFade };
                 fadeOut.Completed += (_, _) =>
                 {
