@@ -27,8 +27,8 @@ namespace DravoLor
             var grid = _bubbleState.Grid;
             // The loops assume a grid of at least 16 rows by 12 columns. A negative cell value
             // means the cell is empty.
-            for (int r = 0; r < 16; r++)
-                for (int c = 0; c < 12; c++)
+            for (int r = 0; r < HexGrid.MaxRows; r++)
+                for (int c = 0; c < HexGrid.Cols; c++)
                 {
                     int col = grid[r, c];
                     if (col < 0) continue;
@@ -62,7 +62,7 @@ namespace DravoLor
                     // The ring marks where the shot ends and uses the same 36-unit diameter as a
                     // bubble.
                     var (ex, ey, scale) = ToRender(endPt.x, endPt.y);
-                    double ringDiameter = 36 * scale;
+                    double ringDiameter = HexGrid.Diameter * scale;
                     var ring = new System.Windows.Shapes.Ellipse
                     {
                         Width = ringDiameter,
@@ -90,7 +90,7 @@ namespace DravoLor
                 double scaleVal = 1 + 0.6 * t;
                 double fade = 1 - t;
                 var (px, py, rs) = ToRender(popping.X, popping.Y);
-                double diameter = 36 * rs * scaleVal;
+                double diameter = HexGrid.Diameter * rs * scaleVal;
                 var bubble = CreateBubble(popping.Color);
                 bubble.Width = diameter; bubble.Height = diameter;
                 bubble.Opacity = fade;
@@ -106,12 +106,12 @@ namespace DravoLor
                 // Falling bubbles fade linearly over 72 units past one diameter above the board
                 // bottom. At 36 units past the floor the opacity is 0.5, and it is clamped at 0
                 // beyond 72.
-                double floor = HexGrid.BoardHeight - 36;
+                double floor = HexGrid.BoardHeight - HexGrid.Diameter;
                 double opacity = 1.0;
                 if (falling.Y > floor)
                     opacity = Math.Max(0, 1 - (falling.Y - floor) / 72);
                 var (fx, fy, fs) = ToRender(falling.X, falling.Y);
-                double fd = 36 * fs;
+                double fd = HexGrid.Diameter * fs;
                 var bubble = CreateBubble(falling.Color);
                 bubble.Opacity = opacity;
                 bubble.Width = fd; bubble.Height = fd;
@@ -163,7 +163,7 @@ namespace DravoLor
         private void AddBubbleAtLogical(double lx, double ly, int color, bool isShooter = false)
         {
             var (rx, ry, scale) = ToRender(lx, ly);
-            double diameter = 36 * scale;
+            double diameter = HexGrid.Diameter * scale;
             var bubble = CreateBubble(color);
             bubble.Width = diameter; bubble.Height = diameter;
             Canvas.SetLeft(bubble, rx - diameter / 2);
@@ -183,8 +183,8 @@ namespace DravoLor
             var c = BubblePalette.Colors[colorIndex % BubblePalette.Colors.Length];
             var ellipse = new System.Windows.Shapes.Ellipse
             {
-                Width = 18 * scale * 2,
-                Height = 18 * scale * 2,
+                Width = HexGrid.Radius * scale * 2,
+                Height = HexGrid.Radius * scale * 2,
             };
 
             var gradient = new RadialGradientBrush
