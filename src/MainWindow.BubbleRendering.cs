@@ -30,10 +30,10 @@ namespace DravoLor
             for (int r = 0; r < HexGrid.MaxRows; r++)
                 for (int c = 0; c < HexGrid.Cols; c++)
                 {
-                    int col = grid[r, c];
-                    if (col < 0) continue;
+                    int color = grid[r, c];
+                    if (color < 0) continue;
                     var (cx, cy) = HexGrid.GetCenter(r, c);
-                    AddBubbleAtLogical(cx, cy, col);
+                    AddBubbleAtLogical(cx, cy, color);
                 }
 
             // Trajectory preview
