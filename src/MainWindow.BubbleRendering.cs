@@ -269,8 +269,8 @@ namespace DravoLor
         private static List<IAiClient> BuildProviderChain()
         {
             var chain = new List<IAiClient>();
-            var groqKey = ApiKeyStore.Get("groq");
-            var geminiKey = ApiKeyStore.Get("gemini");
+            var groqKey = ApiKeyStore.Get(ApiKeyStore.ProviderGroq);
+            var geminiKey = ApiKeyStore.Get(ApiKeyStore.ProviderGemini);
             if (!string.IsNullOrWhiteSpace(geminiKey))
             {
                 chain.Add(new GeminiClient(geminiKey, "gemini-2.5-flash"));
