@@ -24,8 +24,7 @@ namespace DravoLor
         {
             if (OperatingSystem.IsWindows())
             {
-                var osInfo = System.Environment.OSVersion;
-                var version = osInfo.Version;
+                var version = System.Environment.OSVersion.Version;
 
                 // Build 22000 or later counts as Windows 11, where Windows Terminal is tried
                 // before cmd. On .NET 5 and later, OSVersion reports the real version.
