@@ -14,7 +14,7 @@ namespace DravoLor
 {
     public partial class App : Application
     {
-        const string PublicTunnelUrl = "https://updates.example/";
+        internal const string PublicTunnelUrl = "https://updates.example/";
         const string InternalNasUrl  = "http://100.127.30.34:8080/";
         private static Mutex? _singleInstanceMutex;
 
@@ -57,7 +57,7 @@ namespace DravoLor
             _singleInstanceMutex = new Mutex(true, mutexName, out firstInstance);
             if (!firstInstance) { Shutdown(); return; }
 
-            StartedInBackground = e.Args?.Contains("--background", StringComparer.OrdinalIgnoreCase) == true;
+            StartedInBackground = e.Args?.Contains(BackgroundNotifierService.BackgroundArg, StringComparer.OrdinalIgnoreCase) == true;
             base.OnStartup(e);
             _ = Task.Run(CheckForUpdatesAsync);
         }
