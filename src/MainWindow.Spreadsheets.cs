@@ -497,9 +497,9 @@ namespace DravoLor
 
         private static IEnumerable<(int Row, int Col)> ExpandSheetsRange(string range)
         {
-            var partsParts = range.Split(':');
-            var (r1, c1) = ParseCellRef(partsParts[0]);
-            var (r2, c2) = ParseCellRef(partsParts[1]);
+            var rangeEnds = range.Split(':');
+            var (r1, c1) = ParseCellRef(rangeEnds[0]);
+            var (r2, c2) = ParseCellRef(rangeEnds[1]);
             // Min and Max let B2:A1 cover the same cells as A1:B2. Cells come out row by row.
             for (int r = Math.Min(r1, r2); r <= Math.Max(r1, r2); r++)
                 for (int c = Math.Min(c1, c2); c <= Math.Max(c1, c2); c++)
