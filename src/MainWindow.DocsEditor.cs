@@ -382,8 +382,8 @@ public partial class MainWindow : Window
     /// These resolve through ActiveSheet on each access, so they follow sheet switches and should
     /// not be cached.
     /// </summary>
-    private System.Data.DataTable _sheetsData => ActiveSheet.Data;
-    private Dictionary<(int, int), string> _sheetsFormulas => ActiveSheet.Formulas;
+    private System.Data.DataTable ActiveSheetData => ActiveSheet.Data;
+    private Dictionary<(int, int), string> ActiveSheetFormulas => ActiveSheet.Formulas;
 
     private void InitSheetsEditor()
     {

@@ -137,7 +137,7 @@ namespace DravoLor
         private int GetSelectedRowIdx()
         {
             if (SheetsGrid.CurrentCell.Item is DataRowView drv)
-                return _sheetsData.Rows.IndexOf(drv.Row);
+                return ActiveSheetData.Rows.IndexOf(drv.Row);
             return -1;
         }
 
@@ -148,7 +148,7 @@ namespace DravoLor
         {
             int idx = GetSelectedRowIdx();
             if (idx < 0) return;
-            _sheetsData.Rows.InsertAt(_sheetsData.NewRow(), idx);
+            ActiveSheetData.Rows.InsertAt(ActiveSheetData.NewRow(), idx);
             ShiftSheetsFormulas(true, idx, 1);
             SheetsGrid_RefreshRowHeaders();
         }
@@ -157,8 +157,8 @@ namespace DravoLor
         {
             int idx = GetSelectedRowIdx();
             // With no selection, the new row is added at the end.
-            if (idx < 0) { _sheetsData.Rows.Add(_sheetsData.NewRow()); return; }
-            _sheetsData.Rows.InsertAt(_sheetsData.NewRow(), idx + 1);
+            if (idx < 0) { ActiveSheetData.Rows.Add(ActiveSheetData.NewRow()); return; }
+            ActiveSheetData.Rows.InsertAt(ActiveSheetData.NewRow(), idx + 1);
             ShiftSheetsFormulas(true, idx + 1, 1);
             SheetsGrid_RefreshRowHeaders();
         }
@@ -167,8 +167,8 @@ namespace DravoLor
         {
             int idx = GetSelectedRowIdx();
             // At least one row is always kept.
-            if (idx < 0 || _sheetsData.Rows.Count <= 1) return;
-            _sheetsData.Rows.RemoveAt(idx);
+            if (idx < 0 || ActiveSheetData.Rows.Count <= 1) return;
+            ActiveSheetData.Rows.RemoveAt(idx);
             ShiftSheetsFormulas(true, idx, -1);
             SheetsGrid_RefreshRowHeaders();
         }
@@ -182,9 +182,9 @@ namespace DravoLor
             // onward then shift one step right, walking from the end so no value is overwritten
             // before it is copied. With idx 1 in A,B,C the steps are D←C, C←B, B←"".
             // RebuildColumnHeaders then renames every column to its letter.
-            _sheetsData.Columns.Add("__tmp__", typeof(string));
-            int lastIdx = _sheetsData.Columns.Count - 1;
-            foreach (DataRow row in _sheetsData.Rows)
+            ActiveSheetData.Columns.Add("__tmp__", typeof(string));
+            int lastIdx = ActiveSheetData.Columns.Count - 1;
+            foreach (DataRow row in ActiveSheetData.Rows)
             {
                 for (int i = lastIdx; i > idx; i--) row[i] = row[i - 1];
                 row[idx] = "";
@@ -198,13 +198,13 @@ namespace DravoLor
         {
             int idx = GetSelectedColIdx();
             SaveColWidths();
-            _sheetsData.Columns.Add(ColumnLetter(_sheetsData.Columns.Count), typeof(string));
+            ActiveSheetData.Columns.Add(ColumnLetter(ActiveSheetData.Columns.Count), typeof(string));
             // When nothing is selected, or the last column is selected, the appended column
             // already sits in the right place and no shifting is needed.
-            if (idx >= 0 && idx < _sheetsData.Columns.Count - 1)
+            if (idx >= 0 && idx < ActiveSheetData.Columns.Count - 1)
             {
-                int lastIdx = _sheetsData.Columns.Count - 1;
-                foreach (DataRow row in _sheetsData.Rows)
+                int lastIdx = ActiveSheetData.Columns.Count - 1;
+                foreach (DataRow row in ActiveSheetData.Rows)
                 {
                     for (int i = lastIdx; i > idx + 1; i--) row[i] = row[i - 1];
                     row[idx + 1] = "";
@@ -219,9 +219,9 @@ namespace DravoLor
         {
             int idx = GetSelectedColIdx();
             // At least one column is always kept.
-            if (idx < 0 || _sheetsData.Columns.Count <= 1) return;
+            if (idx < 0 || ActiveSheetData.Columns.Count <= 1) return;
             SaveColWidths();
-            _sheetsData.Columns.RemoveAt(idx);
+            ActiveSheetData.Columns.RemoveAt(idx);
             ShiftSheetsFormulas(false, idx, -1);
             RebuildColumnHeaders();
             BindSheetsGrid();
@@ -234,14 +234,14 @@ namespace DravoLor
         /// </summary>
         private void ShiftSheetsFormulas(bool rows, int at, int by)
         {
-            var formulas = _sheetsFormulas.ToList();
-            _sheetsFormulas.Clear();
+            var formulas = ActiveSheetFormulas.ToList();
+            ActiveSheetFormulas.Clear();
             foreach (var ((r, c), f) in formulas)
             {
                 int i = rows ? r : c;
                 if (by < 0 && i == at) continue;
                 if (i >= at) i += by;
-                _sheetsFormulas[rows ? (i, c) : (r, i)] = f;
+                ActiveSheetFormulas[rows ? (i, c) : (r, i)] = f;
             }
         }
 
@@ -254,8 +254,8 @@ namespace DravoLor
 
         private void RebuildColumnHeaders()
         {
-            for (int i = 0; i < _sheetsData.Columns.Count; i++)
-                _sheetsData.Columns[i].ColumnName = ColumnLetter(i);
+            for (int i = 0; i < ActiveSheetData.Columns.Count; i++)
+                ActiveSheetData.Columns[i].ColumnName = ColumnLetter(i);
         }
 
         private void SheetsGrid_RefreshRowHeaders()
@@ -273,13 +273,13 @@ namespace DravoLor
         {
             // Cancelled edits leave both the formula and the value as they were.
             if (e.EditAction != DataGridEditAction.Commit) return;
-            int rowIdx = _sheetsData.Rows.IndexOf(((DataRowView)e.Row.Item).Row);
+            int rowIdx = ActiveSheetData.Rows.IndexOf(((DataRowView)e.Row.Item).Row);
             int colIdx = e.Column.DisplayIndex;
             if (rowIdx < 0 || colIdx < 0) return;
             string value = (e.EditingElement as TextBox)?.Text ?? "";
             if (value.StartsWith("="))
             {
-                _sheetsFormulas[(rowIdx, colIdx)] = value;
+                ActiveSheetFormulas[(rowIdx, colIdx)] = value;
                 string result = EvaluateSheetsFormula(value);
                 // The DataGrid writes the edited text into the row after this event. Deferring to
                 // Background priority lets the computed result replace the raw "=..." text instead
@@ -287,14 +287,14 @@ namespace DravoLor
                 Dispatcher.BeginInvoke(() => {
                     // Rows or columns may have changed before the deferred call runs, so the
                     // bounds are checked again.
-                    if (rowIdx < _sheetsData.Rows.Count && colIdx < _sheetsData.Columns.Count)
-                        _sheetsData.Rows[rowIdx][colIdx] = result;
+                    if (rowIdx < ActiveSheetData.Rows.Count && colIdx < ActiveSheetData.Columns.Count)
+                        ActiveSheetData.Rows[rowIdx][colIdx] = result;
                     RecalculateSheets();
                 }, DispatcherPriority.Background);
             }
             else
             {
-                _sheetsFormulas.Remove((rowIdx, colIdx));
+                ActiveSheetFormulas.Remove((rowIdx, colIdx));
                 // Cells that depend on this one are recalculated after the new value has been
                 // committed.
                 Dispatcher.BeginInvoke(RecalculateSheets, DispatcherPriority.Background);
@@ -305,7 +305,7 @@ namespace DravoLor
         {
             if (SheetsGrid.CurrentCell.Item is DataRowView drv)
             {
-                int rowIdx = _sheetsData.Rows.IndexOf(drv.Row);
+                int rowIdx = ActiveSheetData.Rows.IndexOf(drv.Row);
                 int colIdx = SheetsGrid.CurrentCell.Column?.DisplayIndex ?? -1;
                 if (rowIdx >= 0 && colIdx >= 0)
                 {
@@ -313,8 +313,8 @@ namespace DravoLor
                     SheetsCellLabel.Text = ColumnLetter(colIdx) + (rowIdx + 1);
                     // Formula cells show their formula text in the bar, all other cells their
                     // stored value.
-                    SheetsFormulaBar.Text = _sheetsFormulas.TryGetValue((rowIdx, colIdx), out string? f)
-                        ? f : _sheetsData.Rows[rowIdx][colIdx]?.ToString() ?? "";
+                    SheetsFormulaBar.Text = ActiveSheetFormulas.TryGetValue((rowIdx, colIdx), out string? f)
+                        ? f : ActiveSheetData.Rows[rowIdx][colIdx]?.ToString() ?? "";
                     return;
                 }
             }
@@ -333,13 +333,13 @@ namespace DravoLor
             string value = SheetsFormulaBar.Text ?? "";
             if (value.StartsWith("="))
             {
-                _sheetsFormulas[(rowIdx, colIdx)] = value;
-                _sheetsData.Rows[rowIdx][colIdx] = EvaluateSheetsFormula(value);
+                ActiveSheetFormulas[(rowIdx, colIdx)] = value;
+                ActiveSheetData.Rows[rowIdx][colIdx] = EvaluateSheetsFormula(value);
             }
             else
             {
-                _sheetsFormulas.Remove((rowIdx, colIdx));
-                _sheetsData.Rows[rowIdx][colIdx] = value;
+                ActiveSheetFormulas.Remove((rowIdx, colIdx));
+                ActiveSheetData.Rows[rowIdx][colIdx] = value;
             }
             RecalculateSheets();
         }
@@ -350,13 +350,13 @@ namespace DravoLor
         private void RecalculateSheets()
         {
             _sheetsEvaluated.Clear();
-            foreach (var kv in _sheetsFormulas.ToList())
+            foreach (var kv in ActiveSheetFormulas.ToList())
             {
                 var (row, col) = kv.Key;
                 // Formula positions move with inserted and deleted rows and columns; a position
                 // past the table is skipped.
-                if (row >= _sheetsData.Rows.Count || col >= _sheetsData.Columns.Count) continue;
-                _sheetsData.Rows[row][col] = EvaluateSheetsFormula(kv.Value);
+                if (row >= ActiveSheetData.Rows.Count || col >= ActiveSheetData.Columns.Count) continue;
+                ActiveSheetData.Rows[row][col] = EvaluateSheetsFormula(kv.Value);
             }
         }
 
@@ -455,10 +455,10 @@ namespace DravoLor
         private bool TryGetSheetsCellValue(int row, int col, int depth, out double value)
         {
             value = 0;
-            if (row < 0 || col < 0 || row >= _sheetsData.Rows.Count || col >= _sheetsData.Columns.Count) return false;
+            if (row < 0 || col < 0 || row >= ActiveSheetData.Rows.Count || col >= ActiveSheetData.Columns.Count) return false;
             // Formula cells are evaluated again from their formula rather than read from the
             // displayed result, one depth level deeper.
-            if (_sheetsFormulas.TryGetValue((row, col), out string? f))
+            if (ActiveSheetFormulas.TryGetValue((row, col), out string? f))
             {
                 // Each formula cell is worked out once per recalculation. One met again while it is
                 // still being worked out refers back to itself, a cycle such as A1 referring to B1
@@ -471,7 +471,7 @@ namespace DravoLor
                 return double.TryParse(result, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
             }
             // Parsed with the invariant culture, so a decimal comma is read as a point.
-            return double.TryParse((_sheetsData.Rows[row][col]?.ToString() ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
+            return double.TryParse((ActiveSheetData.Rows[row][col]?.ToString() ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>
