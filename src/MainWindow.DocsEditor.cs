@@ -372,7 +372,6 @@ public partial class MainWindow : Window
 
     // ---- Spreadsheets editor state ----
 
-    // computed refs so existing Sheets* handler code keeps working
     private MainWindow.SheetWorkspace ActiveSheet =>
         _activeSheetIdx >= 0 && _activeSheetIdx < _sheetsWorkbook.Count
             ? _sheetsWorkbook[_activeSheetIdx]
