@@ -12,8 +12,6 @@ using System.Text;
 using System.Text.Json;
 using DravoLor.Services;
 using Velopack;
-using WinTabItem = System.Windows.Controls.TabItem;
-using WinFrameworkElement = System.Windows.FrameworkElement;
 
 namespace DravoLor;
 
@@ -515,7 +513,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         _isInOffice = true;
         _activeOfficeKind = null;
 
-        var currentView = _isPageView ? (WinFrameworkElement)PageView : GlobeView;
+        var currentView = _isPageView ? (FrameworkElement)PageView : GlobeView;
         // Hidden at once and shown again only when returning from the office menu.
         ViewToggleButton.Visibility = Visibility.Hidden;
 
@@ -558,7 +556,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         _activeOfficeKind = kind;
         // Unknown kinds fall back to the documents view. The init switch below has no default, so
         // such a kind gets no editor setup.
-        WinFrameworkElement targetView = kind switch
+        FrameworkElement targetView = kind switch
         {
             OfficeKind.Documents => DocumentsView,
             OfficeKind.Spreadsheets => SpreadsheetsView,
@@ -600,7 +598,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         TransitionToOfficeEditor(kind);
     }
 
-    private void BackFromOfficeEditor(WinFrameworkElement view)
+    private void BackFromOfficeEditor(FrameworkElement view)
     {
         var fadeOut = new DoubleAnimation { From = 1, To = 0, Duration = ViewSwitchFade };
         fadeOut.Completed += (_, _) =>
