@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         {
             NotesView.Visibility = Visibility.Hidden;
             _isInNotes = false;
-            var mainView = _isPageView ? (UIElement)PageView : GlobeView;
+            var mainView = _isPageView ? PageView : GlobeView;
             mainView.Visibility = Visibility.Visible;
             // Opacity is zeroed before the fade-in so the view does not flash fully visible for a
             // frame.
@@ -513,7 +513,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         _isInOffice = true;
         _activeOfficeKind = null;
 
-        var currentView = _isPageView ? (FrameworkElement)PageView : GlobeView;
+        var currentView = _isPageView ? PageView : GlobeView;
         // Hidden at once and shown again only when returning from the office menu.
         ViewToggleButton.Visibility = Visibility.Hidden;
 
@@ -537,7 +537,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         {
             OfficeMenuView.Visibility = Visibility.Hidden;
             _isInOffice = false;
-            var mainView = _isPageView ? (UIElement)PageView : GlobeView;
+            var mainView = _isPageView ? PageView : GlobeView;
             mainView.Visibility = Visibility.Visible;
             mainView.Opacity = 0;
             ViewToggleButton.Visibility = Visibility.Visible;
