@@ -653,8 +653,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
     private void DocsFontFamilyBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (DocsFontFamilyBox.SelectedItem is not string fam) return;
-        var sel = DocsEditor.Selection;
-        sel.ApplyPropertyValue(Paragraph.FontFamilyProperty, new FontFamily(fam));
+        DocsEditor.Selection.ApplyPropertyValue(Paragraph.FontFamilyProperty, new FontFamily(fam));
         DocsEditor.Focus();
     }
 
@@ -670,8 +669,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         if (double.TryParse(DocsFontSizeBox.SelectedItem as string ?? DocsFontSizeBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var size))
         {
             if (size < 4 || size > 200) return;
-            var sel = DocsEditor.Selection;
-            sel.ApplyPropertyValue(Paragraph.FontSizeProperty, size);
+            DocsEditor.Selection.ApplyPropertyValue(Paragraph.FontSizeProperty, size);
         }
     }
 }
