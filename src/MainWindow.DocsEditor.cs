@@ -179,8 +179,7 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         try
         {
-            var fd = LoadDocx(dlg.FileName);
-            DocsEditor.Document = fd;
+            DocsEditor.Document = LoadDocx(dlg.FileName);
             // The path and title change only after a successful load; on failure the editor keeps
             // its previous document.
             _docsCurrentPath = dlg.FileName;
