@@ -592,7 +592,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
             NavigateToFeature(4);
             // Schedule the editor transition on a later dispatcher pass so the
             // category fade-in lands first.
-            Dispatcher.BeginInvoke(new Action(() => TransitionToOfficeEditor(kind)), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(() => TransitionToOfficeEditor(kind), System.Windows.Threading.DispatcherPriority.Background);
             return;
         }
         TransitionToOfficeEditor(kind);
