@@ -179,8 +179,7 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
         try
         {
-            var fd = LoadDocx(dlg.FileName);
-            DocsEditor.Document = fd;
+            DocsEditor.Document = LoadDocx(dlg.FileName);
             // The path and title change only after a successful load; on failure the editor keeps
             // its previous document.
             _docsCurrentPath = dlg.FileName;
@@ -372,7 +371,6 @@ public partial class MainWindow : Window
 
     // ---- Spreadsheets editor state ----
 
-    // computed refs so existing Sheets* handler code keeps working
     private MainWindow.SheetWorkspace ActiveSheet =>
         _activeSheetIdx >= 0 && _activeSheetIdx < _sheetsWorkbook.Count
             ? _sheetsWorkbook[_activeSheetIdx]
@@ -382,8 +380,8 @@ public partial class MainWindow : Window
     /// These resolve through ActiveSheet on each access, so they follow sheet switches and should
     /// not be cached.
     /// </summary>
-    private System.Data.DataTable _sheetsData => ActiveSheet.Data;
-    private Dictionary<(int, int), string> _sheetsFormulas => ActiveSheet.Formulas;
+    private System.Data.DataTable ActiveSheetData => ActiveSheet.Data;
+    private Dictionary<(int, int), string> ActiveSheetFormulas => ActiveSheet.Formulas;
 
     private void InitSheetsEditor()
     {

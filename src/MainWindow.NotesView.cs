@@ -12,8 +12,6 @@ using System.Text;
 using System.Text.Json;
 using DravoLor.Services;
 using Velopack;
-using WinTabItem = System.Windows.Controls.TabItem;
-using WinFrameworkElement = System.Windows.FrameworkElement;
 
 namespace DravoLor;
 
@@ -31,7 +29,7 @@ public partial class MainWindow : Window
         {
             NotesView.Visibility = Visibility.Hidden;
             _isInNotes = false;
-            var mainView = _isPageView ? (UIElement)PageView : GlobeView;
+            var mainView = _isPageView ? PageView : GlobeView;
             mainView.Visibility = Visibility.Visible;
             // Opacity is zeroed before the fade-in so the view does not flash fully visible for a
             // frame.
@@ -515,7 +513,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         _isInOffice = true;
         _activeOfficeKind = null;
 
-        var currentView = _isPageView ? (WinFrameworkElement)PageView : GlobeView;
+        var currentView = _isPageView ? PageView : GlobeView;
         // Hidden at once and shown again only when returning from the office menu.
         ViewToggleButton.Visibility = Visibility.Hidden;
 
@@ -539,7 +537,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         {
             OfficeMenuView.Visibility = Visibility.Hidden;
             _isInOffice = false;
-            var mainView = _isPageView ? (UIElement)PageView : GlobeView;
+            var mainView = _isPageView ? PageView : GlobeView;
             mainView.Visibility = Visibility.Visible;
             mainView.Opacity = 0;
             ViewToggleButton.Visibility = Visibility.Visible;
@@ -558,7 +556,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         _activeOfficeKind = kind;
         // Unknown kinds fall back to the documents view. The init switch below has no default, so
         // such a kind gets no editor setup.
-        WinFrameworkElement targetView = kind switch
+        FrameworkElement targetView = kind switch
         {
             OfficeKind.Documents => DocumentsView,
             OfficeKind.Spreadsheets => SpreadsheetsView,
@@ -594,13 +592,13 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
             NavigateToFeature(4);
             // Schedule the editor transition on a later dispatcher pass so the
             // category fade-in lands first.
-            Dispatcher.BeginInvoke(new Action(() => TransitionToOfficeEditor(kind)), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(() => TransitionToOfficeEditor(kind), System.Windows.Threading.DispatcherPriority.Background);
             return;
         }
         TransitionToOfficeEditor(kind);
     }
 
-    private void BackFromOfficeEditor(WinFrameworkElement view)
+    private void BackFromOfficeEditor(FrameworkElement view)
     {
         var fadeOut = new DoubleAnimation { From = 1, To = 0, Duration = ViewSwitchFade };
         fadeOut.Completed += (_, _) =>
@@ -655,8 +653,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
     private void DocsFontFamilyBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (DocsFontFamilyBox.SelectedItem is not string fam) return;
-        var sel = DocsEditor.Selection;
-        sel.ApplyPropertyValue(Paragraph.FontFamilyProperty, new FontFamily(fam));
+        DocsEditor.Selection.ApplyPropertyValue(Paragraph.FontFamilyProperty, new FontFamily(fam));
         DocsEditor.Focus();
     }
 
@@ -672,8 +669,7 @@ Markdown-filer i `%LOCALAPPDATA%\DravoLor\notes\`.
         if (double.TryParse(DocsFontSizeBox.SelectedItem as string ?? DocsFontSizeBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var size))
         {
             if (size < 4 || size > 200) return;
-            var sel = DocsEditor.Selection;
-            sel.ApplyPropertyValue(Paragraph.FontSizeProperty, size);
+            DocsEditor.Selection.ApplyPropertyValue(Paragraph.FontSizeProperty, size);
         }
     }
 }
