@@ -386,7 +386,7 @@ namespace DravoLor
                     }
                     // Each iteration's lambda captures that iteration's message, so every image
                     // opens its own URL.
-                    img.MouseLeftButtonUp += (_, _) => OpenImageInBrowser(m.Url);
+                    img.MouseLeftButtonUp += (_, _) => OpenImageInDefaultApp(m.Url);
                     panel.Children.Add(img);
                     // Not awaited; the load catches its own failures, and re-rendering creates new
                     // Image elements while old loads may still finish into the old ones.
@@ -456,7 +456,7 @@ namespace DravoLor
             }
         }
 
-        private async void OpenImageInBrowser(string mxcUrl)
+        private async void OpenImageInDefaultApp(string mxcUrl)
         {
             if (_mxClient == null) return;
             try
