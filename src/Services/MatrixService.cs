@@ -241,9 +241,9 @@ internal sealed class MatrixClient : IDisposable
         using var resp = await _http.SendAsync(req, ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode) throw MatrixError("createRoom", resp, json);
-        var n = JsonNode.Parse(json)?["room_id"]?.GetValue<string>();
-        if (n == null) throw new Exception("createRoom: ingen room_id");
-        return n;
+        var roomId = JsonNode.Parse(json)?["room_id"]?.GetValue<string>();
+        if (roomId == null) throw new Exception("createRoom: ingen room_id");
+        return roomId;
     }
 
     public async Task JoinRoomAsync(string roomId, CancellationToken ct = default)
@@ -287,9 +287,9 @@ internal sealed class MatrixClient : IDisposable
         using var resp = await _http.SendAsync(req, ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode) throw MatrixError("uploadMedia", resp, json);
-        var n = JsonNode.Parse(json)?["content_uri"]?.GetValue<string>();
-        if (n == null) throw new Exception("uploadMedia: ingen content_uri");
-        return n;
+        var contentUri = JsonNode.Parse(json)?["content_uri"]?.GetValue<string>();
+        if (contentUri == null) throw new Exception("uploadMedia: ingen content_uri");
+        return contentUri;
     }
 
     public async Task SendImageAsync(string roomId, string mxcUrl, string filename, string mimeType, long size, int width, int height, CancellationToken ct = default)
