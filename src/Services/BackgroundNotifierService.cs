@@ -169,7 +169,7 @@ internal sealed class BackgroundNotifierService : IDisposable
             if (string.IsNullOrEmpty(exePath)) return;
             // The path is quoted so spaces in it don't split the command. The argument matches
             // BackgroundArg.
-            key.SetValue(AutoStartValueName, $"\"{exePath}\" --background");
+            key.SetValue(AutoStartValueName, $"\"{exePath}\" {BackgroundArg}");
         }
         else
         {
