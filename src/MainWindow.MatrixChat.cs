@@ -261,8 +261,7 @@ namespace DravoLor
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Tag = state.RoomId,
             };
-            var pressableBtn = btn;
-            pressableBtn.Click += RoomListItem_Click;
+            btn.Click += RoomListItem_Click;
 
             // Round the corners using our own template instead of the system default.
             var template = new System.Windows.Controls.ControlTemplate(typeof(Button));
