@@ -648,7 +648,7 @@ namespace DravoLor
             _isInGames = true;
 
             // Whichever view is showing is the one that gets faded.
-            var current = (FrameworkElement)(_isPageView ? (FrameworkElement)PageView : GlobeView);
+            var current = _isPageView ? PageView : GlobeView;
 
             // Hide the view toggle while the games menu is open.
             ViewToggleButton.Visibility = Visibility.Collapsed;
@@ -698,7 +698,7 @@ namespace DravoLor
                 GamesMenuView.Visibility = Visibility.Collapsed;
                 // Reset only after the fade-out, so OpenGamesMenu's guard rejects opens during it.
                 _isInGames = false;
-                var revealed = (UIElement)(_isPageView ? PageView : GlobeView);
+                var revealed = _isPageView ? PageView : GlobeView;
                 revealed.Visibility = Visibility.Visible;
                 revealed.Opacity = 0;
                 ViewToggleButton.Visibility = Visibility.Visible;
