@@ -261,8 +261,7 @@ namespace DravoLor
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Tag = state.RoomId,
             };
-            var pressableBtn = btn;
-            pressableBtn.Click += RoomListItem_Click;
+            btn.Click += RoomListItem_Click;
 
             // Round the corners using our own template instead of the system default.
             var template = new System.Windows.Controls.ControlTemplate(typeof(Button));
@@ -386,7 +385,7 @@ namespace DravoLor
                     }
                     // Each iteration's lambda captures that iteration's message, so every image
                     // opens its own URL.
-                    img.MouseLeftButtonUp += (_, _) => OpenImageInBrowser(m.Url);
+                    img.MouseLeftButtonUp += (_, _) => OpenImageInDefaultApp(m.Url);
                     panel.Children.Add(img);
                     // Not awaited; the load catches its own failures, and re-rendering creates new
                     // Image elements while old loads may still finish into the old ones.
@@ -456,7 +455,7 @@ namespace DravoLor
             }
         }
 
-        private async void OpenImageInBrowser(string mxcUrl)
+        private async void OpenImageInDefaultApp(string mxcUrl)
         {
             if (_mxClient == null) return;
             try
@@ -649,7 +648,7 @@ namespace DravoLor
             _isInGames = true;
 
             // Whichever view is showing is the one that gets faded.
-            var current = (FrameworkElement)(_isPageView ? (FrameworkElement)PageView : GlobeView);
+            var current = _isPageView ? PageView : GlobeView;
 
             // Hide the view toggle while the games menu is open.
             ViewToggleButton.Visibility = Visibility.Collapsed;
@@ -699,7 +698,7 @@ namespace DravoLor
                 GamesMenuView.Visibility = Visibility.Collapsed;
                 // Reset only after the fade-out, so OpenGamesMenu's guard rejects opens during it.
                 _isInGames = false;
-                var revealed = (UIElement)(_isPageView ? PageView : GlobeView);
+                var revealed = _isPageView ? PageView : GlobeView;
                 revealed.Visibility = Visibility.Visible;
                 revealed.Opacity = 0;
                 ViewToggleButton.Visibility = Visibility.Visible;
