@@ -169,7 +169,7 @@ public partial class DrawingToolbarWindow : Window
     }
     private void Close_Click(object sender, RoutedEventArgs e) => CloseRequested?.Invoke();
 
-    private void Border_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    private void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (e.LeftButton != MouseButtonState.Pressed) return;
         // Dra fönstret, utom när klicket landar på en knapp eller en rullningslist.
