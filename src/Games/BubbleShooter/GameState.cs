@@ -187,12 +187,12 @@ internal sealed class GameState
             // Checks the same row first, then up to two rows below, left to right, and the first
             // empty cell wins. If the whole 3x5 window is full, the shot is spent without placing
             // a bubble.
-            for (int dr2 = 0; dr2 <= 2 && !found; dr2++)
+            for (int rowOffset = 0; rowOffset <= 2 && !found; rowOffset++)
             {
-                for (int dc2 = -2; dc2 <= 2 && !found; dc2++)
+                for (int colOffset = -2; colOffset <= 2 && !found; colOffset++)
                 {
-                    var rr = row + dr2;
-                    var cc = col + dc2;
+                    var rr = row + rowOffset;
+                    var cc = col + colOffset;
                     if (HexGrid.IsValid(rr, cc) && Grid[rr, cc] < 0)
                     {
                         row = rr; col = cc; found = true;
@@ -458,16 +458,16 @@ internal sealed class GameState
         }
 
         // What wasn't reached = floats.
-        var float_list = new List<(int, int)>();
+        var floatingCells = new List<(int, int)>();
         for (int r = 0; r < HexGrid.MaxRows; r++)
         {
             for (int c = 0; c < HexGrid.Cols; c++)
             {
                 if (Grid[r, c] < 0) continue;
-                if (!reached.Contains((r, c))) float_list.Add((r, c));
+                if (!reached.Contains((r, c))) floatingCells.Add((r, c));
             }
         }
-        return float_list;
+        return floatingCells;
     }
 
     /// <summary>Picks a random bubble color that exists on the board right
