@@ -124,8 +124,8 @@ public partial class DrawingToolbarWindow : Window
             icon.Text = "✏";
             label.Text = "RITA";
             label.Foreground = new SolidColorBrush(Color.FromRgb(128, 176, 255));
-            if (ModeToggleButton.Template.FindName("Bd", ModeToggleButton) is Border bd2)
-                bd2.Background = new SolidColorBrush(Color.FromArgb(0x33, 0x40, 0x60, 0x80));
+            if (ModeToggleButton.Template.FindName("Bd", ModeToggleButton) is Border bd)
+                bd.Background = new SolidColorBrush(Color.FromArgb(0x33, 0x40, 0x60, 0x80));
         }
     }
 
