@@ -176,7 +176,7 @@ public partial class DrawingToolbarWindow : Window
         DependencyObject? src = e.OriginalSource as DependencyObject;
         // Walks up from the clicked element to the window. A Button or ScrollBar on the way owns
         // the click, and dragging would swallow it.
-        while (src != null && src != (DependencyObject)this)
+        while (src != null && src != this)
         {
             if (src is Button) return;   // klick på en knapp — låt knappen ta det
             if (src is System.Windows.Controls.Primitives.ScrollBar) return; // rullningslist

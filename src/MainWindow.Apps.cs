@@ -19,7 +19,7 @@ public partial class MainWindow
 
         // Warm the registry BEFORE the animation starts so the list is
         // ready to show by the time the fade completes.
-        FrameworkElement currentView = _isPageView ? (FrameworkElement)PageView : GlobeView;
+        FrameworkElement currentView = _isPageView ? PageView : GlobeView;
 
         // Hidden while the list is shown; the close fade restores it.
         ViewToggleButton.Visibility = Visibility.Collapsed;
@@ -69,7 +69,7 @@ public partial class MainWindow
 
             // The view is chosen when the fade ends, so it follows _isPageView at that moment
             // rather than at click time.
-            UIElement target = _isPageView ? (UIElement)PageView : GlobeView;
+            UIElement target = _isPageView ? PageView : GlobeView;
             target.Visibility = Visibility.Visible;
             target.Opacity = 0;
             ViewToggleButton.Visibility = Visibility.Visible;

@@ -63,7 +63,7 @@ namespace DravoLor
             _isInFiles = true;
             // Picks the outgoing view before anything changes, so the fade targets the view that
             // is actually showing.
-            var current = _isPageView ? (FrameworkElement)PageView : GlobeView;
+            var current = _isPageView ? PageView : GlobeView;
             ViewToggleButton.Visibility = Visibility.Hidden;
             // Always leaves at least one tab, starting at the user profile, so ActiveFilesPath has
             // a valid index.
@@ -547,7 +547,7 @@ namespace DravoLor
             if (_isInNotes) return;
             _isInNotes = true;
 
-            var current = _isPageView ? (FrameworkElement)PageView : GlobeView;
+            var current = _isPageView ? PageView : GlobeView;
             ViewToggleButton.Visibility = Visibility.Hidden;
 
             ReloadNoteList();
