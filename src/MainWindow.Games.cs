@@ -346,7 +346,7 @@ public partial class MainWindow : Window
         LevelGrid.Items.Clear();
         // Page p holds levels p*100+1 to p*100+100, capped at 1000; page 9 shows 901–1000.
         int start = _bubbleCurrentPage * 100 + 1;
-        int end = Math.Min(start + 100 - 1, 1000);
+        int end = Math.Min(start + 100 - 1, LevelGenerator.TotalLevels);
 
         for (int i = start; i <= end; i++)
         {
@@ -523,7 +523,7 @@ public partial class MainWindow : Window
             _bubbleProgress.MarkComplete(_bubbleState.Level.Level);
             OverlayTitle.Text = "Nivå klar!";
             OverlaySubtitle.Text = $"Du klarade nivå {_bubbleState.Level.Level} med {_bubbleState.ShotsRemaining} skott till godo.";
-            OverlayPrimaryButton.Content = _bubbleState.Level.Level < 1000 ? "Nästa nivå" : "Spela igen";
+            OverlayPrimaryButton.Content = _bubbleState.Level.Level < LevelGenerator.TotalLevels ? "Nästa nivå" : "Spela igen";
         }
         else
         {
@@ -543,7 +543,7 @@ public partial class MainWindow : Window
         // Winning advances one level but stays at 1000, so beating the last level replays it.
         // Losing retries the same level.
         int nextLevel = _bubbleState.Status == GameStatus.Won
-            ? Math.Min(_bubbleState.Level.Level + 1, 1000)
+            ? Math.Min(_bubbleState.Level.Level + 1, LevelGenerator.TotalLevels)
             : _bubbleState.Level.Level;
         StartLevel(nextLevel);
     }
