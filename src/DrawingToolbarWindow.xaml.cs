@@ -124,8 +124,8 @@ public partial class DrawingToolbarWindow : Window
             icon.Text = "✏";
             label.Text = "RITA";
             label.Foreground = new SolidColorBrush(Color.FromRgb(128, 176, 255));
-            if (ModeToggleButton.Template.FindName("Bd", ModeToggleButton) is Border bd2)
-                bd2.Background = new SolidColorBrush(Color.FromArgb(0x33, 0x40, 0x60, 0x80));
+            if (ModeToggleButton.Template.FindName("Bd", ModeToggleButton) is Border bd)
+                bd.Background = new SolidColorBrush(Color.FromArgb(0x33, 0x40, 0x60, 0x80));
         }
     }
 
@@ -169,14 +169,14 @@ public partial class DrawingToolbarWindow : Window
     }
     private void Close_Click(object sender, RoutedEventArgs e) => CloseRequested?.Invoke();
 
-    private void Border_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    private void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         if (e.LeftButton != MouseButtonState.Pressed) return;
         // Dra fönstret, utom när klicket landar på en knapp eller en rullningslist.
         DependencyObject? src = e.OriginalSource as DependencyObject;
         // Walks up from the clicked element to the window. A Button or ScrollBar on the way owns
         // the click, and dragging would swallow it.
-        while (src != null && src != (DependencyObject)this)
+        while (src != null && src != this)
         {
             if (src is Button) return;   // klick på en knapp — låt knappen ta det
             if (src is System.Windows.Controls.Primitives.ScrollBar) return; // rullningslist
