@@ -225,12 +225,12 @@ namespace DravoLor
 
 
         /// <summary>
-        /// Keys reach the terminal only when it is ready and _terminalInputEnabled is false.
+        /// Keys reach the terminal only when it is ready and _terminalInputFocused is false.
         /// Handled keys stop here.
         /// </summary>
         private void SmartTerminalView_KeyDown(object sender, KeyEventArgs e)
         {
-            if (!_terminalReady || _terminalInputEnabled) return;
+            if (!_terminalReady || _terminalInputFocused) return;
 
             // Alt = Interrupt Ctrl+C (^C)
             if (e.Key == Key.LeftAlt || e.Key == Key.RightAlt || e.Key == Key.System)
@@ -344,7 +344,7 @@ namespace DravoLor
         /// </summary>
         private void SmartTerminalView_TextInput(object sender, TextCompositionEventArgs e)
         {
-            if (!_terminalReady || _terminalInputEnabled) return;
+            if (!_terminalReady || _terminalInputFocused) return;
             if (!string.IsNullOrEmpty(e.Text))
             {
                 ForwardChars(e.Text);
@@ -359,7 +359,7 @@ namespace DravoLor
         /// </summary>
         private void SmartTerminalKey_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (!_terminalReady || _terminalInputEnabled) return;
+            if (!_terminalReady || _terminalInputFocused) return;
 
             if (e.Key == Key.LeftAlt || e.Key == Key.RightAlt || e.Key == Key.System)
             {
@@ -468,7 +468,7 @@ namespace DravoLor
         /// </summary>
         private void SmartTerminalKey_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            if (!_terminalReady || _terminalInputEnabled) return;
+            if (!_terminalReady || _terminalInputFocused) return;
             if (!string.IsNullOrEmpty(e.Text))
             {
                 ForwardChars(e.Text);

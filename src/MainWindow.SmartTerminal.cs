@@ -23,7 +23,7 @@ namespace DravoLor
         /// <summary>Sant medan skalet kör.</summary>
         private bool _terminalReady;
         /// <summary>Sant medan radrutan TerminalInput har fokus; tangenterna går då inte direkt till skalet.</summary>
-        private bool _terminalInputEnabled;
+        private bool _terminalInputFocused;
         /// <summary>Den rad som skrivits direkt till skalet sedan senaste Enter.</summary>
         private readonly StringBuilder _terminalCurrentInput = new();
         /// <summary>All utdata som visas, utan escape-sekvenser.</summary>
@@ -133,10 +133,10 @@ namespace DravoLor
                 "Smart terminal – hjälp", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        /// <summary>Håller _terminalInputEnabled sann medan radrutan har fokus.</summary>
+        /// <summary>Håller _terminalInputFocused sann medan radrutan har fokus.</summary>
         private void TerminalInput_KeyboardFocusChanged(object sender, KeyboardFocusChangedEventArgs e)
         {
-            _terminalInputEnabled = e.NewFocus == TerminalInput;
+            _terminalInputFocused = e.NewFocus == TerminalInput;
         }
 
         /// <summary>När vyn visas får den dolda fångstrutan fokus, så att tangenterna går till skalet.</summary>
