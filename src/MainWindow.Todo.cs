@@ -17,7 +17,7 @@ public partial class MainWindow
     {
         // Priority 2 is red and 0 is green. Every other value, including out-of-range ones, gets
         // the normal blue.
-        var pc = todo.Priority switch
+        var priorityColor = todo.Priority switch
         {
             2 => Color.FromRgb(255, 94, 94),
             0 => Color.FromRgb(144, 192, 144),
@@ -28,7 +28,7 @@ public partial class MainWindow
         {
             CornerRadius = new CornerRadius(8),
             Background = new SolidColorBrush(Color.FromArgb(34, 40, 40, 64)),
-            BorderBrush = new SolidColorBrush(Color.FromArgb(todo.Done ? (byte)68 : (byte)136, pc.R, pc.G, pc.B)),
+            BorderBrush = new SolidColorBrush(Color.FromArgb(todo.Done ? (byte)68 : (byte)136, priorityColor.R, priorityColor.G, priorityColor.B)),
             BorderThickness = new Thickness(1),
             Margin = new Thickness(0, 0, 0, 8),
             Padding = new Thickness(14, 10, 14, 10),
