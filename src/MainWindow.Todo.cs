@@ -108,14 +108,13 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
             ToolTip = todo.Done ? "Markera som aktiv" : "Markera som klar"
         };
-        var capturedTodo = todo;
         checkBtn.Click += (s, e) =>
         {
             // Marks the click handled so it does not bubble further up the tree.
             e.Handled = true;
             // Mutates the same instance held in the list. The save comes before the refresh so the
             // rebuilt card and the file agree.
-            capturedTodo.Done = !capturedTodo.Done;
+            todo.Done = !todo.Done;
             SaveTodos();
             RefreshTodoList();
         };
