@@ -109,10 +109,9 @@ namespace DravoLor
                     FontSize = 13,
                     Cursor = Cursors.Hand
                 };
-                string capturedId = id;
                 themeBtn.Click += (_, _) =>
                 {
-                    ApplyTheme(capturedId);
+                    ApplyTheme(id);
                     popup.Close();
                 };
                 panel.Children.Add(themeBtn);
