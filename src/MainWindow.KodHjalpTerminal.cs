@@ -484,13 +484,12 @@ namespace DravoLor
         private void ApplyTerminalInput(string targetText)
         {
             int delCount = _terminalCurrentInput.Length;
-            string typeText = targetText;
 
             // An empty target leaves the line unchanged; nothing is erased.
-            if (!string.IsNullOrEmpty(typeText))
+            if (!string.IsNullOrEmpty(targetText))
             {
                 ForwardBackspaces(delCount);
-                ForwardChars(typeText);
+                ForwardChars(targetText);
             }
         }
     }
