@@ -39,7 +39,7 @@ namespace DravoLor
         }
 
         /// <summary>Det sparade samtalet; en saknad eller trasig fil ger ett tomt samtal.</summary>
-        private AiConversation GetActiveTab()
+        private AiConversation GetAiConversation()
         {
             if (_aiConversation == null)
             {
@@ -52,7 +52,7 @@ namespace DravoLor
         private void SaveHistory()
         {
             // A failed write keeps the conversation in memory until the next save succeeds.
-            try { File.WriteAllText(AiHistoryFile, JsonSerializer.Serialize(GetActiveTab())); } catch { }
+            try { File.WriteAllText(AiHistoryFile, JsonSerializer.Serialize(GetAiConversation())); } catch { }
         }
 
         private UIElement RenderMessageBubble(AiMessage msg)
@@ -89,11 +89,11 @@ namespace DravoLor
         /// <summary>
         /// Rebuilds the panel from the active tab. With no tab, the panel stays empty.
         /// </summary>
-        private void LoadHistoryFromTabs()
+        private void LoadHistoryIntoPanel()
         {
             ResponsePanel.Children.Clear();
 
-            var tab = GetActiveTab();
+            var tab = GetAiConversation();
             if (tab == null) return;
 
             foreach (var msg in tab.Messages)
@@ -113,7 +113,7 @@ namespace DravoLor
         /// </summary>
         private void AddMessageToPanel(string sender, string text)
         {
-            var tab = GetActiveTab();
+            var tab = GetAiConversation();
             var msg = new AiMessage { Sender = sender, Text = text };
 
             if (tab != null)

@@ -227,7 +227,7 @@ namespace DravoLor
         {
             ShowFeatureView(KodHjalpView);
             UpdateKodHjalpView();
-            LoadHistoryFromTabs();
+            LoadHistoryIntoPanel();
         }
 
         /// <summary>
@@ -272,7 +272,7 @@ namespace DravoLor
                 + (code.Length > 0 ? $"\n\nKod:\n```\n{code}\n```" : "");
 
             AddMessageToPanel("KodHjälp", "…");
-            var answer = GetActiveTab().Messages[^1];
+            var answer = GetAiConversation().Messages[^1];
             int slot   = ResponsePanel.Children.Count - 1;
             var sb     = new StringBuilder();
             try
