@@ -43,15 +43,15 @@ namespace DravoLor
 
         private void EditKeysButton_Click(object sender, RoutedEventArgs e)
         {
-            var g = ApiKeyStore.Get(ApiKeyStore.ProviderGroq) ?? "";   // "" when none stored
-            var k = ApiKeyStore.Get(ApiKeyStore.ProviderGemini) ?? "";
+            var groqKey = ApiKeyStore.Get(ApiKeyStore.ProviderGroq) ?? "";   // "" when none stored
+            var geminiKey = ApiKeyStore.Get(ApiKeyStore.ProviderGemini) ?? "";
             // Only stored keys fill the boxes, so an empty store leaves typed text in place.
-            if (g.Length > 0) GroqKeyInput.Password   = g;
-            if (k.Length > 0) GeminiKeyInput.Password = k;
-            SetClearKeysLinkVisibility((g.Length > 0 || k.Length > 0) ? Visibility.Visible : Visibility.Collapsed);
+            if (groqKey.Length > 0) GroqKeyInput.Password   = groqKey;
+            if (geminiKey.Length > 0) GeminiKeyInput.Password = geminiKey;
+            SetClearKeysLinkVisibility((groqKey.Length > 0 || geminiKey.Length > 0) ? Visibility.Visible : Visibility.Collapsed);
             SetupErrorText.Visibility  = Visibility.Collapsed;
             // The status line shows only when at least one key is stored.
-            SetupStatusText.Visibility = g.Length == 0 && k.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+            SetupStatusText.Visibility = groqKey.Length == 0 && geminiKey.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
             SetupStatusText.Text       = "Keys loaded. Edit and save, or clear all.";
             _kodHjalpEditMode          = false;
             GroqKeyInput.Focus();
