@@ -98,8 +98,7 @@ namespace DravoLor
 
             foreach (var msg in tab.Messages)
             {
-                var uiEl = RenderMessageBubble(msg);
-                ResponsePanel.Children.Add(uiEl);
+                ResponsePanel.Children.Add(RenderMessageBubble(msg));
             }
 
             // The scroll waits 50 ms for the new bubbles to lay out. Dispatcher.Invoke brings it

@@ -60,10 +60,9 @@ internal sealed class MultiProviderClient : IAiClient
             // After this point the provider has produced output, so there is no more fallback. A
             // failure from here on ends the whole stream.
             await using var enumerator = attempt.Enumerator!;  // bara null när Error != null
-            string? firstChunk = attempt.FirstChunk;
 
             // Yield:a den första chunken (kom med i retur-strukturen).
-            yield return firstChunk!;
+            yield return attempt.FirstChunk!;
 
             // Sen resten — fel mitt i strömmen kastas vidare med providerns namn,
             // annullering propageras som den är.
