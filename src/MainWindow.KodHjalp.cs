@@ -152,7 +152,7 @@ namespace DravoLor
                 var resp = await hc.PostAsJsonAsync(
                     $"{geminiBase}/v1/models/{model}:generateContent?key={geminiKey}", body);
                 var end  = DateTime.UtcNow.AddSeconds(5);
-                while (resp.StatusCode == (System.Net.HttpStatusCode)429 && DateTime.UtcNow < end)
+                while (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests && DateTime.UtcNow < end)
                 {
                     await Task.Delay(300);
                     resp = await hc.PostAsJsonAsync(
