@@ -39,7 +39,7 @@ namespace DravoLor
         }
 
         /// <summary>Det sparade samtalet; en saknad eller trasig fil ger ett tomt samtal.</summary>
-        private AiConversation GetActiveTab()
+        private AiConversation GetAiConversation()
         {
             if (_aiConversation == null)
             {
@@ -52,7 +52,7 @@ namespace DravoLor
         private void SaveHistory()
         {
             // A failed write keeps the conversation in memory until the next save succeeds.
-            try { File.WriteAllText(AiHistoryFile, JsonSerializer.Serialize(GetActiveTab())); } catch { }
+            try { File.WriteAllText(AiHistoryFile, JsonSerializer.Serialize(GetAiConversation())); } catch { }
         }
 
         private UIElement RenderMessageBubble(AiMessage msg)
@@ -89,17 +89,16 @@ namespace DravoLor
         /// <summary>
         /// Rebuilds the panel from the active tab. With no tab, the panel stays empty.
         /// </summary>
-        private void LoadHistoryFromTabs()
+        private void LoadHistoryIntoPanel()
         {
             ResponsePanel.Children.Clear();
 
-            var tab = GetActiveTab();
+            var tab = GetAiConversation();
             if (tab == null) return;
 
             foreach (var msg in tab.Messages)
             {
-                var uiEl = RenderMessageBubble(msg);
-                ResponsePanel.Children.Add(uiEl);
+                ResponsePanel.Children.Add(RenderMessageBubble(msg));
             }
 
             // The scroll waits 50 ms for the new bubbles to lay out. Dispatcher.Invoke brings it
@@ -113,7 +112,7 @@ namespace DravoLor
         /// </summary>
         private void AddMessageToPanel(string sender, string text)
         {
-            var tab = GetActiveTab();
+            var tab = GetAiConversation();
             var msg = new AiMessage { Sender = sender, Text = text };
 
             if (tab != null)
