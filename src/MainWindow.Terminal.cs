@@ -496,7 +496,7 @@ namespace DravoLor
             // exists.
             LoadTodos();
 
-            var current = _isPageView ? PageView : (FrameworkElement)GlobeView;
+            var current = _isPageView ? PageView : GlobeView;
             // Hidden right away so the view cannot be toggled mid-transition.
             ViewToggleButton.Visibility = Visibility.Hidden;
 
@@ -541,7 +541,7 @@ namespace DravoLor
                 _isInTodo = false;
 
                 // Chosen when the fade completes, using _isPageView at that moment.
-                var target = _isPageView ? (FrameworkElement)PageView : GlobeView;
+                var target = _isPageView ? PageView : GlobeView;
                 target.Visibility = Visibility.Visible;
                 target.Opacity = 0;
                 ViewToggleButton.Visibility = Visibility.Visible;

@@ -271,7 +271,7 @@ public partial class MainWindow
         // Set before the fade so a second call during the animation returns early.
         _isInTools = true;
         // Captured now, because the view flags may change before the fade-out completes.
-        var current = _isPageView ? (FrameworkElement)PageView : GlobeView;
+        var current = _isPageView ? PageView : GlobeView;
         ViewToggleButton.Visibility = Visibility.Collapsed;
         LoadAlarms();
         StartAlarmTimers();
@@ -298,7 +298,7 @@ public partial class MainWindow
             // Cleared only once the fade-out ends, so OpenTools stays blocked until the tools view
             // is hidden.
             _isInTools = false;
-            var target = _isPageView ? (FrameworkElement)PageView : GlobeView;
+            var target = _isPageView ? PageView : GlobeView;
             target.Visibility = Visibility.Visible;
             target.Opacity = 0;
             ViewToggleButton.Visibility = Visibility.Visible;
